@@ -74,18 +74,18 @@ namespace Xamarin.Installer.AndroidSDK
 		void ParseGoogle (XmlElement element, XmlNamespaceManager nsmgr)
 		{
 			// <url>tools_r25.2.5-linux.zip</url>
-			XmlElement child = element.GetChildElement (nsmgr, "sdk:url", throwIfMissing: true);
+			XmlElement child = element.GetChildElement (nsmgr, "sdk:url", required: true);
 			Url = child.InnerText.Trim ();
 
 			// <checksum type="sha1">c7cd1f6f9c154d8aff8cfadc6b5b8ed42d62311e</checksum>
-			child = element.GetChildElement (nsmgr, "sdk:checksum[@type]", throwIfMissing: false);
+			child = element.GetChildElement (nsmgr, "sdk:checksum[@type]", required: false);
 			if (child != null) {
 				Checksum = child.InnerText.Trim ();
 				ChecksumType = child.Attributes ["type"].Value;
 			}
 
 			// <size>292786740</size>
-			child = element.GetChildElement (nsmgr, "sdk:size", throwIfMissing: false);
+			child = element.GetChildElement (nsmgr, "sdk:size", required: false);
 			if (child != null) {
 				uint val;
 				// Non-numeric or out-of-range text quietly gives 0 here, whereas host-bits below
@@ -98,7 +98,7 @@ namespace Xamarin.Installer.AndroidSDK
 			}
 
 			// <host-os>linux</host-os>
-			child = element.GetChildElement (nsmgr, "sdk:host-os", throwIfMissing: false);
+			child = element.GetChildElement (nsmgr, "sdk:host-os", required: false);
 			// Without a host-os child, the element's os attribute is tried before falling back to
 			// "any".
 			if (child != null)
@@ -106,7 +106,7 @@ namespace Xamarin.Installer.AndroidSDK
 			else
 				OS = GetAttributeValueOrAny (element.Attributes ["os"]);
 
-			child = element.GetChildElement (nsmgr, "sdk:host-bits", throwIfMissing: false);
+			child = element.GetChildElement (nsmgr, "sdk:host-bits", required: false);
 			// UInt32.Parse throws FormatException or OverflowException on bad text, and that
 			// aborts the whole constructor.
 			if (child != null)

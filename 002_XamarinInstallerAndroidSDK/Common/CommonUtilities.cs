@@ -1,0 +1,115 @@
+/*
+ * Process, path and folder helpers shared by the installer parts, and the IHelpers instance the
+ * host program registers (AndroidSDKInstaller stores it here).
+ */
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+
+namespace Xamarin.Installer.Common
+{
+	public static class CommonUtilities
+	{
+		public static IHelpers Helpers { get; set; }
+
+		/// <summary>
+		/// No 8.3 names are made here: the full path is returned, quoted by the caller's process start.
+		/// </summary>
+		public static string GetShortPath (string path)
+		{
+			return String.IsNullOrEmpty (path) ? path : Path.GetFullPath (path);
+		}
+
+		public static string RunCommand (string command, out int exitCode, params string[] args)
+		{
+			return RunCommand (null, command, out exitCode, args);
+		}
+
+		/// <summary>
+		/// Runs the command to completion and returns its standard output and error together.
+		/// </summary>
+		public static string RunCommand (string workingDirectory, string command, out int exitCode, params string[] args)
+		{
+			var psi = new ProcessStartInfo (command, String.Join (" ", args.Select (QuoteArgument))) {
+				UseShellExecute = false,
+				CreateNoWindow = true,
+				RedirectStandardOutput = true,
+				RedirectStandardError = true
+			};
+			if (!String.IsNullOrEmpty (workingDirectory))
+				psi.WorkingDirectory = workingDirectory;
+
+			var output = new StringBuilder ();
+			using (var process = new Process { StartInfo = psi }) {
+				process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine (e.Data); };
+				process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine (e.Data); };
+				process.Start ();
+				process.BeginOutputReadLine ();
+				process.BeginErrorReadLine ();
+				process.WaitForExit ();
+				exitCode = process.ExitCode;
+			}
+			return output.ToString ();
+		}
+
+		static string QuoteArgument (string arg)
+		{
+			if (String.IsNullOrEmpty (arg))
+				return "\"\"";
+			return arg.IndexOfAny (new [] { ' ', '\t', '"' }) < 0 ? arg : "\"" + arg.Replace ("\"", "\\\"") + "\"";
+		}
+
+		public static bool DeleteDirectoryRecursively (string path, bool quietErrors = true)
+		{
+			try {
+				if (Directory.Exists (path))
+					Directory.Delete (path, true);
+				return true;
+			} catch (Exception ex) {
+				if (!quietErrors)
+					throw;
+				Logger.Warning ("Failed to delete directory {0}: {1}", path, ex.Message);
+				return false;
+			}
+		}
+	}
+
+	public static class CommonExtensions
+	{
+		public static string SafeTrim (this string s)
+		{
+			return s?.Trim ();
+		}
+	}
+
+	/// <summary>
+	/// The running system's version details, read from the environment.
+	/// </summary>
+	public class WindowsVersionInfo
+	{
+		public int SystemBits { get; }
+		public string Name { get; }
+		public Version Version { get; }
+		public bool IsWindowsXP { get; }
+		public string Edition { get; }
+		public string ServicePack { get; }
+
+		public WindowsVersionInfo (string machineName)
+		{
+			OperatingSystem os = Environment.OSVersion;
+			SystemBits = Environment.Is64BitOperatingSystem ? 64 : 32;
+			Name = os.Platform == PlatformID.Win32NT ? "Windows" : os.Platform.ToString ();
+			Version = os.Version;
+			IsWindowsXP = os.Platform == PlatformID.Win32NT && os.Version.Major == 5;
+			Edition = os.VersionString;
+			ServicePack = os.ServicePack;
+		}
+
+		public override string ToString ()
+		{
+			return Environment.OSVersion.VersionString;
+		}
+	}
+}

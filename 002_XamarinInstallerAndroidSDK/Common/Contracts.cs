@@ -1,6 +1,6 @@
 /*
  * The services a host program hands to the shared installer code: file, download and registry
- * helpers, product strings and image loading.
+ * helpers.
  */
 using System;
 
@@ -22,31 +22,5 @@ namespace Xamarin.Installer.Common
 		bool DownloadToString (Uri url, out string output);
 		string GetPathForNamedDownload (string name);
 		string GetRegistryKeyValue (string subKeyPath, string keyName, bool check64Node);
-	}
-
-	public interface IProductStringsProvider
-	{
-		string ManifestDownloadRelativeURL { get; }
-		string SizesDownloadRelativeURL { get; }
-		string ManifestResourceNamespace { get; }
-		string SizesResourceName { get; }
-		string ManifestResourceName { get; }
-		string ProductName { get; }
-		string InstallerFlavorName { get; }
-	}
-
-	public interface IImageResource
-	{
-		object ImageObject { get; }
-	}
-
-	public interface INativeImageResource <T> : IImageResource
-	{
-		T Image { get; }
-	}
-
-	public interface IImageResourceProvider
-	{
-		IImageResource Load (string name);
 	}
 }

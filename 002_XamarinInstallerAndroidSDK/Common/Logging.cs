@@ -1,59 +1,16 @@
 /*
- * Logging contracts shared by the installer parts: the levels, the error context a log call carries,
- * the data a logger picks out of it, and the static Logger that the Android SDK code writes through
- * to whatever ILogAdapter the host program registers.
+ * The static Logger that the Android SDK code writes through to whatever ILogAdapter the host
+ * program registers, and the status it reports.
  */
 using System;
-using System.Collections.Generic;
 
 namespace Xamarin.Installer.Common
 {
-	public enum LogErrorLevel : short
-	{
-		Debug,
-		Info,
-		Warning,
-		Error,
-		Exception
-	}
-
-	public enum ErrorLocation
-	{
-		Other,
-		TasksManager,
-		DownloadService
-	}
-
 	public enum OperationStatus
 	{
 		Succeeded,
 		Failed,
 		FatalError
-	}
-
-	public interface ILoggerData
-	{
-		Type LoggerType { get; set; }
-		int LoggerId { get; set; }
-		object Data { get; set; }
-	}
-
-	public interface IErrorContext
-	{
-		LogErrorLevel Level { get; set; }
-		List <ILoggerData> LoggerData { get; set; }
-		string Data { get; set; }
-		bool DataIsFilePath { get; set; }
-		Exception Exception { get; set; }
-	}
-
-	public interface ILogger
-	{
-		LogErrorLevel TriggerLevel { get; set; }
-		uint ID { get; set; }
-		bool Quit { get; set; }
-		System.Threading.Thread WorkerThread { get; }
-		void Enqueue (IErrorContext context);
 	}
 
 	public interface ILogAdapter

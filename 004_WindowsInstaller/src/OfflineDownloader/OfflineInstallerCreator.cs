@@ -198,7 +198,7 @@ namespace OfflineDownloader
 			// the detection chain.
 			var tm = TasksManager.Instance;
 			tm.Start ();
-			Utilities.CreateAndRegisterLoggers (AnalyticsEnable.Disable);
+			Utilities.CreateAndRegisterLoggers (AnalyticsEnable.No);
 
 			// DoRun runs as a task tied to the shared cancellation token; the window flashes when
 			// it ends either way, and a fault is logged and shown by the continuation.

@@ -17,6 +17,11 @@ namespace Kajabity.Tools.Java
 			return this [key] as string;
 		}
 
+		public string GetProperty (string key, string defaultValue)
+		{
+			return GetProperty (key) ?? defaultValue;
+		}
+
 		public void SetProperty (string key, string value)
 		{
 			this [key] = value;

@@ -4,23 +4,6 @@
  */
 namespace Xamarin.Web.Installer
 {
-	public enum InstallationStatus : short
-	{
-		InvalidStatus,
-		InProgress,
-		Successful,
-		Failed,
-		AbortedByUser,
-		UnhandledException
-	}
-
-	public enum InstallationFailureCause : short
-	{
-		None,
-		Other,
-		ExternalProcessFailure
-	}
-
 	public enum NotificationKind
 	{
 		Status,

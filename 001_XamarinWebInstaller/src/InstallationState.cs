@@ -267,7 +267,7 @@ namespace Xamarin.Web.Installer
                 { "ASDK", typeof (AndroidSoftwareItem) },
                 { "XAndroid", typeof (MonoAndroidSdkSoftwareItem) },
                 { "MonoDevelop", typeof (MonoDevelopSoftwareItem) },
-                { "XAP", typeof (XAPSoftwareItem) },
+                { "XAP", typeof (GenericSoftwareItem) },
                 { "FRC", typeof (FirstRunContentSoftwareItem) },
                 { "HAXM", typeof (HAXMSoftwareItem) }
             };

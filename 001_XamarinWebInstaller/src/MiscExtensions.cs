@@ -23,7 +23,7 @@ namespace Xamarin.Web.Installer
 			if (String.IsNullOrEmpty (str))
 				return str;
 
-			return System.Net.HttpUtility.UrlEncode (str);
+			return System.Web.HttpUtility.UrlEncode (str);
 		}
 
 		public static string HtmlEncode (this string str)
@@ -39,7 +39,7 @@ namespace Xamarin.Web.Installer
 			if (String.IsNullOrEmpty (str))
 				return str;
 
-			return System.Net.HttpUtility.UrlDecode (str);
+			return System.Web.HttpUtility.UrlDecode (str);
 		}
 
 		public static string HtmlDecode (this string str)

@@ -199,7 +199,7 @@ namespace Xamarin.Web.Installer
 			while (!Utilities.IsWebReachable ()) {
 				if (!tcs.TrySetResult (false))
 					Log.Error ("Network not reachable, failed to set task status.");
-				ErrorService.Instance.Post ("Network is not reachable", ErrorLocation.TasksManager, errorMessage: "Installer wasn't able to reach Xamarin servers. Please try again later.");
+				ErrorService.Instance.Post ("Network is not reachable", ErrorLocation.TasksManager, detail: "Installer wasn't able to reach Xamarin servers. Please try again later.");
 				Utilities.LogStatus (InstallationStatus.AbortedByUser, InstallationFailureCause.Other);
 
 				return false;

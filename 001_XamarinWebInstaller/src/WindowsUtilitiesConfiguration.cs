@@ -227,7 +227,7 @@ namespace Xamarin.Web.Installer
 		/// </summary>
 		public override void RegisterSoftwareItemHandlers (Dictionary<string, Type> handlers)
 		{
-			handlers ["JDK"]           = typeof (JDKSoftwareItem);
+			handlers ["JDK"]           = typeof (GenericSoftwareItem);
 			handlers ["GTKSHARP"]      = typeof (GtkSharpSoftwareItem);
 			handlers ["MTVS"]          = typeof (MTVSSoftwareItem);
 			handlers ["XVS"]           = typeof (XamarinVSSoftwareItem);

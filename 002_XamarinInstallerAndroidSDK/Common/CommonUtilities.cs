@@ -27,17 +27,24 @@ namespace Xamarin.Installer.Common
 			return RunCommand (null, command, out exitCode, args);
 		}
 
-		/// <summary>
-		/// Runs the command to completion and returns its standard output and error together.
-		/// </summary>
 		public static string RunCommand (string workingDirectory, string command, out int exitCode, params string[] args)
 		{
+			return RunCommand (workingDirectory, command, out exitCode, false, null, args);
+		}
+
+		/// <summary>
+		/// Runs the command to completion and returns its standard output and error together; with
+		/// useShellExecute the output is not captured. setup may adjust the start info first.
+		/// </summary>
+		public static string RunCommand (string workingDirectory, string command, out int exitCode, bool useShellExecute, Action <ProcessStartInfo> setup, params string[] args)
+		{
 			var psi = new ProcessStartInfo (command, String.Join (" ", args.Select (QuoteArgument))) {
-				UseShellExecute = false,
+				UseShellExecute = useShellExecute,
 				CreateNoWindow = true,
-				RedirectStandardOutput = true,
-				RedirectStandardError = true
+				RedirectStandardOutput = !useShellExecute,
+				RedirectStandardError = !useShellExecute
 			};
+			setup?.Invoke (psi);
 			if (!String.IsNullOrEmpty (workingDirectory))
 				psi.WorkingDirectory = workingDirectory;
 
@@ -46,8 +53,10 @@ namespace Xamarin.Installer.Common
 				process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine (e.Data); };
 				process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (output) output.AppendLine (e.Data); };
 				process.Start ();
-				process.BeginOutputReadLine ();
-				process.BeginErrorReadLine ();
+				if (!useShellExecute) {
+					process.BeginOutputReadLine ();
+					process.BeginErrorReadLine ();
+				}
 				process.WaitForExit ();
 				exitCode = process.ExitCode;
 			}
@@ -81,6 +90,24 @@ namespace Xamarin.Installer.Common
 		public static string SafeTrim (this string s)
 		{
 			return s?.Trim ();
+		}
+
+		/// <summary>
+		/// A copy whose undefined build and revision parts (-1) are 0, so 1.2 equals 1.2.0.0.
+		/// </summary>
+		public static Version CloneFillWithZeros (this Version v)
+		{
+			if (v == null)
+				return null;
+			return new Version (v.Major, v.Minor, Math.Max (v.Build, 0), Math.Max (v.Revision, 0));
+		}
+
+		/// <summary>
+		/// The trimmed text of the first element the XPath selects, or null.
+		/// </summary>
+		public static string SelectSingleElementValue (this System.Xml.XmlElement element, string xpath)
+		{
+			return element?.SelectSingleNode (xpath)?.InnerText.SafeTrim ();
 		}
 	}
 

@@ -7,7 +7,7 @@ using Kajabity.Tools.Java;
 
 namespace Xamarin.Installer.AndroidSDK
 {
-	static class Extensions
+	public static class Extensions
 	{
 		public static bool GetProperty <T> (this JavaProperties props, string name, out T result)
 		{

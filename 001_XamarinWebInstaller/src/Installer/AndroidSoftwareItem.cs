@@ -767,7 +767,7 @@ namespace Xamarin.Web.Installer.Installer
 			Log.Info ("Asking user to select the Android SDK to update");
 			var state = new AndroidSelectSdkInteraction (this, installer, installationSet) {
 				Proceed = false,
-				InteractionId = (int)Interactions.AndroidSelectSdk,
+				InteractionId = (int)Constants.Interactions.AndroidSelectSdk,
 				AvailableSdks = installer.DiscoveredSdkInstances,
 				MainSDKVersion = Info.Version as string
 			};
@@ -1003,7 +1003,7 @@ namespace Xamarin.Web.Installer.Installer
 		/// Forwards installer progress messages to the status line; it is attached only while
 		/// Install runs.
 		/// </summary>
-		void InstallerInstallationProgress (object sender, InstallationProgressEventArgs args)
+		void InstallerInstallationProgress (object sender, Xamarin.Installer.AndroidSDK.InstallationProgressEventArgs args)
 		{
 			UpdateStatus (args.Message);
 		}
@@ -1469,7 +1469,7 @@ namespace Xamarin.Web.Installer.Installer
 					fs.WriteLine ("hw.lcd.density={0}", GetAvdConfig <uint?> (info.LcdDensity, DEFAULT_AVD_LCDDENSITY));
 
 					// ARMv7 images also get the cortex-a8 CPU model.
-					if (abi == AndroidSystemImageAbi.Arm7) {
+					if (abi == AndroidSystemImageAbi.ARMv7) {
 						fs.WriteLine ("hw.cpu.model=cortex-a8");
 					}
 
@@ -1566,7 +1566,7 @@ namespace Xamarin.Web.Installer.Installer
 				configPath = Path.Combine (avdPath, "sdcard.img");
 				Log.Debug ("Generating SD card image {0}", configPath);
 				int code = 0;
-				string output = CommonUtilities.RunCommand (null, mksdcard, ref code, false, psi => {
+				string output = CommonUtilities.RunCommand (null, mksdcard, out code, false, psi => {
 					psi.WindowStyle = ProcessWindowStyle.Hidden;
 				}, "-l X.A", sdPath, configPath);
 

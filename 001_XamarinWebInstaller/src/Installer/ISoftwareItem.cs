@@ -33,5 +33,27 @@ namespace Xamarin.Web.Installer.Installer
 
 	public interface ISoftwareItem
 	{
+		string Name { get; }
+		string GenericName { get; }
+		string VersionShort { get; }
+		string VersionFull { get; }
+		Version InstalledVersion { get; }
+		string InstalledVersionFull { get; }
+		SoftwareItemDetectionResult DetectionResult { get; set; }
+		Exception Exception { get; set; }
+		bool NeedsInstall { get; set; }
+		bool HasAdditionalInfo { get; }
+		string License { get; }
+		bool LicenseShown { get; set; }
+		bool LicenseAccepted { get; set; }
+		System.Xml.XmlNode ManualInstructionsRoot { get; }
+
+		void Init (UpdateInfo info);
+		bool NeedsUpdate ();
+		void ScheduleUserInteractions ();
+		void EnqueueDownloads ();
+		bool IsDocConditionSet (string name, bool defaultValue = false);
+		string GetDocVariableValue (string name, string defaultValue = null);
+		DocExecutable GetDocExecutable (string name);
 	}
 }

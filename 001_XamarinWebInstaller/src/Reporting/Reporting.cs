@@ -8,6 +8,23 @@ using System.Text;
 
 namespace Xamarin.Web.Installer.Reporting
 {
+	public enum InstallationStatus : short
+	{
+		InvalidStatus,
+		InProgress,
+		Successful,
+		Failed,
+		AbortedByUser,
+		UnhandledException
+	}
+
+	public enum InstallationFailureCause : short
+	{
+		None,
+		Other,
+		ExternalProcessFailure
+	}
+
 	public enum ReportItemStatus
 	{
 		Rejected,

@@ -283,7 +283,7 @@ namespace OfflineDownloader
 		{
 			Log.Debug ("Downloading {0}", name);
 			watch.Restart ();
-			string path = Utilities.DownloadUrl (url, DoDownload, true, null, 60000, targetFileName: targetFileName);
+			string path = Utilities.DownloadUrl (url, DoDownload, true, null, 60000, destFileName: targetFileName);
 			downloaded.Add (path);
 		}
 

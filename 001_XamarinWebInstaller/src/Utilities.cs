@@ -179,9 +179,9 @@ namespace Xamarin.Web.Installer
 
 		/// <summary>
 		/// Fetches url and hands the response and output streams to copy. The output is
-		/// outputStream when given, a memory stream when downloadToMemory is set, otherwise the
-		/// file destFileName (or the URL's file name) under DownloadsDirectory, whose path is
-		/// returned.
+		/// outputStream when given (null is returned); otherwise the file destFileName (or the
+		/// URL's file name) under DownloadsDirectory, whose path is returned. downloadToMemory
+		/// buffers the whole body before the file is written.
 		/// </summary>
 		public static string DownloadUrl (string url, Action <long, Stream, Stream, object> copy, bool downloadToMemory, object userState = null, int timeout = 100000, Stream outputStream = null, string destFileName = null)
 		{
@@ -190,9 +190,8 @@ namespace Xamarin.Web.Installer
 			request.Timeout = timeout;
 			using (var response = request.GetResponse ())
 			using (Stream responseStream = response.GetResponseStream ()) {
-				if (outputStream != null || downloadToMemory) {
-					Stream target = outputStream ?? new MemoryStream ();
-					copy (response.ContentLength, responseStream, target, userState);
+				if (outputStream != null) {
+					copy (response.ContentLength, responseStream, outputStream, userState);
 					return null;
 				}
 
@@ -200,8 +199,11 @@ namespace Xamarin.Web.Installer
 					destFileName = Path.GetFileName (new Uri (url).LocalPath);
 				string path = Path.Combine (DownloadsDirectory, destFileName);
 				Directory.CreateDirectory (Path.GetDirectoryName (path));
-				using (var fs = File.Create (path))
-					copy (response.ContentLength, responseStream, fs, userState);
+				using (Stream target = downloadToMemory ? (Stream) new MemoryStream () : File.Create (path)) {
+					copy (response.ContentLength, responseStream, target, userState);
+					if (target is MemoryStream ms)
+						File.WriteAllBytes (path, ms.ToArray ());
+				}
 				return path;
 			}
 		}
@@ -466,12 +468,12 @@ namespace Xamarin.Web.Installer
 		#endregion
 
 		#region Formatting
-		public static double CalculatePercent (long part, long total)
+		public static double CalculatePercent (double part, double total)
 		{
 			return total <= 0 ? 0 : part * 100.0 / total;
 		}
 
-		public static void FormatAmount (ulong bytes, out double amount, out string units)
+		public static void FormatAmount (ulong bytes, out decimal amount, out string units)
 		{
 			string [] names = { "B", "KB", "MB", "GB", "TB" };
 			amount = bytes;
@@ -483,7 +485,7 @@ namespace Xamarin.Web.Installer
 			units = names [i];
 		}
 
-		public static void FormatSpeed (ulong bytesPerSecond, out double speed, out string units)
+		public static void FormatSpeed (ulong bytesPerSecond, out decimal speed, out string units)
 		{
 			FormatAmount (bytesPerSecond, out speed, out units);
 			units += "/s";

@@ -779,6 +779,19 @@ namespace Xamarin.Web.Installer.Installer
 		/// first Selected SDK is used, or, with UseDefaultSdkLocation, the first official one. When
 		/// neither is found it marks the abort and throws InstallException.
 		/// </summary>
+		/// <summary>
+		/// Detects SDKs in the given folders, as the selection page asks when the user picks one;
+		/// instances found earlier are kept. updateAvds and officialSdkPath are not used here:
+		/// AVDs follow the manifest and the official path the installer's own defaults.
+		/// </summary>
+		public List <AndroidSdkInstance> CheckSdkLocations (List <string> sdkLocations, bool updateAvds, string officialSdkPath = null)
+		{
+			if (installer == null || !installer.Discover (Info.Version as string, sdkLocations, (Info.NDK as NdkInfo)?.TargetDir, false))
+				return null;
+
+			return sdkLocations.Select (installer.FindInstance).Where (instance => instance != null).ToList ();
+		}
+
 		public override void UserInteractionComplete (IUserInteractionState theState)
 		{
 			var result = theState as AndroidSelectSdkInteraction;

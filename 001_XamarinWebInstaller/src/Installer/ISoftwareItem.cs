@@ -47,6 +47,9 @@ namespace Xamarin.Web.Installer.Installer
 		bool LicenseShown { get; set; }
 		bool LicenseAccepted { get; set; }
 		System.Xml.XmlNode ManualInstructionsRoot { get; }
+		bool SupportsDownloads { get; }
+		List <string> AllDownloadURLs { get; }
+		List <string> NoInstallDownloadedPaths { get; }
 
 		void Init (UpdateInfo info);
 		bool NeedsUpdate ();

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Collections.Generic;
 using Installer = Xamarin.Web.Installer.Installer;
-using Android = Xamarin.Web.Installer.Android;
+using Android = Xamarin.Installer.AndroidSDK;
 
 namespace WindowsInstaller
 {
@@ -99,8 +99,8 @@ namespace WindowsInstaller
 				else
 					msg = "Private copy of Android SDK installed by Xamarin.Android";
 				ShortInfo.Text = msg;
-				InstalledSize.Text = FormatSize (sdk.UpdateSize);
-				DownloadSize.Text = FormatSize (sdk.DownloadSize);
+				InstalledSize.Text = FormatSize ((long) sdk.GetUpdateSize (interaction.Installer, interaction.InstallationSet));
+				DownloadSize.Text = FormatSize ((long) sdk.GetDownloadSize (interaction.Installer, interaction.InstallationSet));
 
 			}
 
@@ -131,8 +131,6 @@ namespace WindowsInstaller
 			
 			Log.Debug ("SDK at {0} selected", sdk.Path);
 			sdk.Selected = true;
-			if (sdk.DownloadCharter != null)
-				sdk.DownloadCharter.UpdateAvds = interaction.UpdateAVDs;
 
 			interaction.UseDefaultSdkLocation = false;
 			interaction.Proceed = true;

@@ -1,0 +1,90 @@
+/*
+ * WindowsInstaller.exe's start. With --offline-build it runs the offline installer builder;
+ * otherwise it loads the manifest, detects every software item, shows each pending interaction
+ * through Handlers.GetInteractionUI, then downloads and installs what is needed.
+ */
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using OfflineDownloader;
+using Xamarin.Analytics;
+using Xamarin.Web.Installer;
+using Xamarin.Web.Installer.Installer;
+
+namespace WindowsInstaller
+{
+	static class Program
+	{
+		[STAThread]
+		static int Main (string[] args)
+		{
+			Application.EnableVisualStyles ();
+			if (OfflineInstallerCreator.IsOfflineBuildMode (args))
+				return new OfflineInstallerCreator ().Run (args);
+
+			Utilities.Init ();
+			Utilities.CreateAndRegisterLoggers (AnalyticsEnable.Yes);
+			try {
+				return RunInstaller () ? 0 : 1;
+			} finally {
+				TasksManager.Instance.Stop ();
+				Log.QuitWriters ();
+			}
+		}
+
+		static bool RunInstaller ()
+		{
+			TasksManager tm = TasksManager.Instance;
+			InstallationState iis = InstallationState.Instance;
+			tm.Start ();
+			if (!tm.WaitForTask (tm.InitialTask, "Detection"))
+				return false;
+
+			var items = iis.SoftwareItems.Values.OfType <BaseSoftwareItem> ().ToList ();
+			foreach (IUserInteractionState state in iis.UserInteractions.ToList ()) {
+				if (state.IsVisible () && !ShowInteraction (state))
+					return false;
+				(state.Owner as BaseSoftwareItem)?.UserInteractionComplete (state);
+				if (state.AbortInstallation)
+					return false;
+			}
+
+			if (!tm.StartDownloads ())
+				return false;
+
+			bool ok = true;
+			foreach (BaseSoftwareItem si in items.Where (i => i.NeedsInstall)) {
+				Handlers.PostInstallationTasksSetUp (si);
+				try {
+					ok &= si.Install (1);
+				} finally {
+					Handlers.PostInstallationTasksCleanUp (si);
+				}
+			}
+			return ok;
+		}
+
+		/// <summary>
+		/// The interaction's page in a dialog; OK lets the item read the state, Cancel stops.
+		/// </summary>
+		static bool ShowInteraction (IUserInteractionState state)
+		{
+			InteractionUI ui = Handlers.GetInteractionUI (state);
+			if (!(ui?.Control is Control page))
+				return true;
+
+			using (var form = new Form { Text = ui.Title, ClientSize = new System.Drawing.Size (page.Width, page.Height + 70) }) {
+				var subtitle = new Label { Text = ui.Subtitle, Dock = DockStyle.Top };
+				var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, Height = 36 };
+				var ok = new Button { Text = "OK", DialogResult = DialogResult.OK };
+				var cancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
+				buttons.Controls.AddRange (new Control [] { cancel, ok });
+				page.Dock = DockStyle.Fill;
+				form.Controls.AddRange (new Control [] { page, subtitle, buttons });
+				form.AcceptButton = ok;
+				form.CancelButton = cancel;
+				return form.ShowDialog () == DialogResult.OK;
+			}
+		}
+	}
+}

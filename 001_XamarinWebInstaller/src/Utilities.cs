@@ -72,7 +72,7 @@ namespace Xamarin.Web.Installer
 		public static string HomeDirectory => GetHomeDirectory ();
 		public static string ActualHomeDirectory => Environment.GetFolderPath (Environment.SpecialFolder.UserProfile);
 		public static string UserApplicationDataPath => Environment.GetFolderPath (Environment.SpecialFolder.LocalApplicationData);
-		public static string SystemDrive => Path.GetPathRoot (Environment.GetFolderPath (Environment.SpecialFolder.System)) is string root && root.Length > 0 ? root : Path.GetPathRoot (Path.GetTempPath ());
+		public static string SystemDrive => Environment.GetEnvironmentVariable ("SystemDrive") ?? Path.GetPathRoot (Path.GetTempPath ());
 
 		public static string GetHomeDirectory ()
 		{

@@ -16,7 +16,7 @@ namespace Xamarin.Web.Installer.Installer {
 		
 		public override bool NeedsUpdate ()
 		{
-			return true;
+			return NeedsInstall = true;
 		}
 	}
 }

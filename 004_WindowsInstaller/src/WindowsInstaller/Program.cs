@@ -57,6 +57,9 @@ namespace WindowsInstaller
 				Handlers.PostInstallationTasksSetUp (si);
 				try {
 					ok &= si.Install (1);
+				} catch (InstallException ex) {
+					Log.Exception ("Installation of {0} failed", ex, si.Name);
+					ok = false;
 				} finally {
 					Handlers.PostInstallationTasksCleanUp (si);
 				}

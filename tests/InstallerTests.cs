@@ -1,0 +1,68 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+/// <summary>
+/// Runs WindowsInstaller.exe's Main once against a local server whose manifest lists one .msi
+/// item; msiexec is a script the test puts first on PATH that records its arguments.
+/// </summary>
+public sealed class InstallerRun : IDisposable
+{
+	internal readonly LocalServer Server = new LocalServer ();
+	public readonly string MsiexecLog = Path.Combine (Path.GetTempPath (), "msiexec-" + Guid.NewGuid ().ToString ("N") + ".txt");
+	public readonly int ExitCode;
+
+	public InstallerRun ()
+	{
+		string bin = Directory.CreateDirectory (Path.Combine (Path.GetTempPath (), "fake-bin-" + Guid.NewGuid ().ToString ("N"))).FullName;
+		File.WriteAllText (Path.Combine (bin, "msiexec"), "#!/bin/sh\necho \"$@\" > '" + MsiexecLog + "'\n");
+		System.Diagnostics.Process.Start ("chmod", "+x " + Path.Combine (bin, "msiexec")).WaitForExit ();
+		Environment.SetEnvironmentVariable ("PATH", bin + ":" + Environment.GetEnvironmentVariable ("PATH"));
+		Environment.SetEnvironmentVariable ("INSTALLER_SERVER_URL", Server.BaseUrl);
+
+		Server.Files ["/files/tool.msi"] = Encoding.ASCII.GetBytes ("not a real msi");
+		Server.Files ["/Windows/Universal/InstallationManifest.xml"] = Encoding.UTF8.GetBytes (
+			"<Updates><Update><Name>Sample Tool</Name><GenericName>SAMPLE</GenericName><Version>1.0</Version>" +
+			"<Url>" + Server.BaseUrl + "files/tool.msi</Url></Update></Updates>");
+
+		ExitCode = (int) typeof (WindowsInstaller.Handlers).Assembly.EntryPoint.Invoke (null, new object [] { new string [0] });
+	}
+
+	public void Dispose ()
+	{
+		Server.Dispose ();
+	}
+}
+
+public class InstallerTests : IClassFixture <InstallerRun>
+{
+	readonly InstallerRun run;
+
+	public InstallerTests (InstallerRun run)
+	{
+		this.run = run;
+	}
+
+	[Fact]
+	public void InstallsTheManifestItemFromTheServer ()
+	{
+		Assert.Equal (0, run.ExitCode);
+		Assert.Contains ("GET /Windows/Universal/InstallationManifest.xml", run.Server.Requests);
+		Assert.Contains ("GET /files/tool.msi", run.Server.Requests);
+		string args = File.ReadAllText (run.MsiexecLog);
+		Assert.Contains ("/i", args);
+		Assert.Contains ("tool.msi", args);
+	}
+
+	[Fact]
+	public void SendsTheSessionAndStatusToTheLogServer ()
+	{
+		for (int i = 0; i < 50 && !run.Server.Requests.Any (r => r.StartsWith ("POST /log/Log", StringComparison.Ordinal)); i++)
+			Thread.Sleep (100);
+		Assert.Contains ("POST /log/Hello", run.Server.Requests);
+		Assert.Contains (run.Server.Requests, r => r.StartsWith ("POST /log/Log", StringComparison.Ordinal));
+	}
+}

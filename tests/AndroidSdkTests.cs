@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using Xamarin.Installer.AndroidSDK;
 using Xamarin.Installer.Common;
 using Xunit;
@@ -7,6 +10,7 @@ public class AndroidSdkTests
 {
 	sealed class OfflineHelpers : IHelpers
 	{
+		public string Manifest;
 		public bool Is64BitOS => true;
 		public string HomeDirectory => Environment.GetFolderPath (Environment.SpecialFolder.UserProfile);
 		public string UserName => Environment.UserName;
@@ -17,7 +21,7 @@ public class AndroidSdkTests
 		public ulong GetUrlContentLength (Uri url) => 0;
 		public string Unzip (string baseDirectory, string archivePath, string fileOwnerName = null) => null;
 		public ulong GetAndroidComponentOnDiskSize (Uri url) => 0;
-		public bool DownloadToString (Uri url, out string output) { output = null; return false; }
+		public bool DownloadToString (Uri url, out string output) { output = Manifest; return output != null; }
 		public string GetPathForNamedDownload (string name) => null;
 		public string GetRegistryKeyValue (string subKeyPath, string keyName, bool check64Node) => null;
 	}
@@ -27,5 +31,21 @@ public class AndroidSdkTests
 	{
 		var installer = new AndroidSDKInstaller (new OfflineHelpers ());
 		Assert.False (installer.Discover ("24.4.1"));
+	}
+
+	[Fact]
+	public void DiscoverFindsTheInstalledPlatformOfAnSdk ()
+	{
+		string sdk = Directory.CreateDirectory (Path.Combine (Path.GetTempPath (), "sdk-" + Guid.NewGuid ().ToString ("N"))).FullName;
+		Directory.CreateDirectory (Path.Combine (sdk, "platforms", "android-19"));
+		File.WriteAllText (Path.Combine (sdk, "platforms", "android-19", "source.properties"), "Pkg.Revision=4\nPlatform.Version=4.4\nAndroidVersion.ApiLevel=19\n");
+		File.WriteAllText (Path.Combine (sdk, "platforms", "android-19", "android.jar"), "");
+		var helpers = new OfflineHelpers { Manifest = "<sdk><platform api=\"19\" version=\"4.4\" revision=\"4\"><urls><url>android-19_r04.zip</url></urls></platform></sdk>" };
+		var installer = new AndroidSDKInstaller (helpers);
+
+		Assert.True (installer.Discover ("24.4.1", new List <string> { sdk }));
+		AndroidComponentBase platform = installer.FindInstance (sdk).Components.Single (c => c.Name == "android-19");
+		Assert.True (platform.Present);
+		Assert.False (platform.NeedsUpdate);
 	}
 }

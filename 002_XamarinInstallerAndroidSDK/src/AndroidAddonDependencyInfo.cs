@@ -30,7 +30,9 @@ namespace Xamarin.Installer.AndroidSDK
 	}
 
 	/// <summary>
-	/// The platform the SDK is installed for, read once from the running system.
+	/// The platform the SDK is installed for, read once from the running system: Mac on macOS,
+	/// otherwise Windows, since the program that runs this part is the Windows installer (under
+	/// Mono it keeps its Windows layout too).
 	/// </summary>
 	public sealed class AndroidSDKContext
 	{
@@ -40,12 +42,10 @@ namespace Xamarin.Installer.AndroidSDK
 
 		AndroidSDKContext ()
 		{
-			if (System.Environment.OSVersion.Platform == System.PlatformID.Win32NT)
-				Platform = AndroidSDKPlatform.Windows;
-			else if (System.IO.Directory.Exists ("/Applications") && System.IO.Directory.Exists ("/System/Library"))
+			if (System.Environment.OSVersion.Platform != System.PlatformID.Win32NT && System.IO.Directory.Exists ("/System/Library"))
 				Platform = AndroidSDKPlatform.Mac;
 			else
-				Platform = AndroidSDKPlatform.Linux;
+				Platform = AndroidSDKPlatform.Windows;
 		}
 	}
 }

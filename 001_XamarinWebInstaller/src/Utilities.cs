@@ -457,13 +457,14 @@ namespace Xamarin.Web.Installer
 		}
 
 		/// <summary>
-		/// Null when every drive that downloads and installs go to has room for them.
+		/// Null when the downloads drive has room for the total the sizes file gives, else that
+		/// drive.
 		/// </summary>
 		public static List <string> GetDrivesWithoutEnoughSpace ()
 		{
 			string drive = GetDriveForPath (DownloadsDirectory);
-			var info = new DriveInfo (drive);
-			return info.AvailableFreeSpace > 0 ? null : new List <string> { drive };
+			long needed = InstallationState.Instance.InstallationSizes?.TotalDiskSize ?? 0;
+			return new DriveInfo (drive).AvailableFreeSpace > needed ? null : new List <string> { drive };
 		}
 		#endregion
 

@@ -33,19 +33,43 @@ public class AndroidSdkTests
 		Assert.False (installer.Discover ("24.4.1"));
 	}
 
-	[Fact]
-	public void DiscoverFindsTheInstalledPlatformOfAnSdk ()
+	static AndroidSDKInstaller DiscoverSdkWithPlatform19 (out string sdk)
 	{
-		string sdk = Directory.CreateDirectory (Path.Combine (Path.GetTempPath (), "sdk-" + Guid.NewGuid ().ToString ("N"))).FullName;
+		sdk = Directory.CreateDirectory (Path.Combine (Path.GetTempPath (), "sdk-" + Guid.NewGuid ().ToString ("N"))).FullName;
 		Directory.CreateDirectory (Path.Combine (sdk, "platforms", "android-19"));
 		File.WriteAllText (Path.Combine (sdk, "platforms", "android-19", "source.properties"), "Pkg.Revision=4\nPlatform.Version=4.4\nAndroidVersion.ApiLevel=19\n");
 		File.WriteAllText (Path.Combine (sdk, "platforms", "android-19", "android.jar"), "");
 		var helpers = new OfflineHelpers { Manifest = "<sdk><platform api=\"19\" version=\"4.4\" revision=\"4\"><urls><url>android-19_r04.zip</url></urls></platform></sdk>" };
 		var installer = new AndroidSDKInstaller (helpers);
-
 		Assert.True (installer.Discover ("24.4.1", new List <string> { sdk }));
+		return installer;
+	}
+
+	[Fact]
+	public void DiscoverFindsTheInstalledPlatformOfAnSdk ()
+	{
+		AndroidSDKInstaller installer = DiscoverSdkWithPlatform19 (out string sdk);
 		AndroidComponentBase platform = installer.FindInstance (sdk).Components.Single (c => c.Name == "android-19");
 		Assert.True (platform.Present);
 		Assert.False (platform.NeedsUpdate);
+	}
+
+	[Fact]
+	public void SdkSelectionPageOpensAndSelectsTheFirstSdk ()
+	{
+		AndroidSDKInstaller installer = DiscoverSdkWithPlatform19 (out string sdk);
+		var state = new Xamarin.Web.Installer.Installer.AndroidSoftwareItem.AndroidSelectSdkInteraction (new Xamarin.Web.Installer.Installer.AndroidSoftwareItem (), installer, new AndroidSDKInstaller.InstallationSet ()) {
+			InteractionId = 1,
+			AvailableSdks = installer.DiscoveredSdkInstances
+		};
+
+		var page = (System.Windows.Forms.Control) WindowsInstaller.Handlers.GetInteractionUI (state).Control;
+		using (var form = new System.Windows.Forms.Form ()) {
+			form.Controls.Add (page);
+			form.Show ();
+		}
+
+		Assert.True (state.Proceed);
+		Assert.True (installer.FindInstance (sdk).Selected);
 	}
 }

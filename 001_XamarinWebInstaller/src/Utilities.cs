@@ -386,20 +386,7 @@ namespace Xamarin.Web.Installer
 			return target;
 		}
 
-		public static void MoveDirectory (string source, string destination, bool overwrite, bool recursive, bool deleteSource, HashSet <string> ignoreDirectories)
-		{
-			Directory.CreateDirectory (destination);
-			foreach (string file in Directory.GetFiles (source))
-				File.Copy (file, Path.Combine (destination, Path.GetFileName (file)), overwrite);
-			if (recursive) {
-				foreach (string dir in Directory.GetDirectories (source)) {
-					if (ignoreDirectories == null || !ignoreDirectories.Contains (Path.GetFileName (dir)))
-						MoveDirectory (dir, Path.Combine (destination, Path.GetFileName (dir)), overwrite, true, false, ignoreDirectories);
-				}
-			}
-			if (deleteSource)
-				Directory.Delete (source, true);
-		}
+		public static void MoveDirectory (string source, string destination, bool overwrite, bool recursive, bool deleteSource, HashSet <string> ignoreDirectories) => CommonUtilities.MoveDirectory (source, destination, overwrite, recursive, deleteSource, ignoreDirectories);
 
 		public static bool InstallMSI (string file, bool needsPrivileges, Action <ProcessStartInfo, string, bool> processCommandArguments)
 		{

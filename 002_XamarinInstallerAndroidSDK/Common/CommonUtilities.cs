@@ -3,6 +3,7 @@
  * host program registers (AndroidSDKInstaller stores it here).
  */
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -68,6 +69,25 @@ namespace Xamarin.Installer.Common
 			if (String.IsNullOrEmpty (arg))
 				return "\"\"";
 			return arg.IndexOfAny (new [] { ' ', '\t', '"' }) < 0 ? arg : "\"" + arg.Replace ("\"", "\\\"") + "\"";
+		}
+
+		/// <summary>
+		/// Copies source's files, and with recursive its folders except those whose full path is in
+		/// ignoreDirectories, into destination; deleteSource removes source afterwards.
+		/// </summary>
+		public static void MoveDirectory (string source, string destination, bool overwrite, bool recursive, bool deleteSource, HashSet <string> ignoreDirectories)
+		{
+			Directory.CreateDirectory (destination);
+			foreach (string file in Directory.GetFiles (source))
+				File.Copy (file, Path.Combine (destination, Path.GetFileName (file)), overwrite);
+			if (recursive) {
+				foreach (string dir in Directory.GetDirectories (source)) {
+					if (ignoreDirectories == null || !ignoreDirectories.Contains (Path.GetFullPath (dir)))
+						MoveDirectory (dir, Path.Combine (destination, Path.GetFileName (dir)), overwrite, true, false, ignoreDirectories);
+				}
+			}
+			if (deleteSource)
+				Directory.Delete (source, true);
 		}
 
 		public static bool DeleteDirectoryRecursively (string path, bool quietErrors = true)

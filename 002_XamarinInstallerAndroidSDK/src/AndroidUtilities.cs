@@ -150,7 +150,7 @@ namespace Xamarin.Installer.AndroidSDK
 
 		/// <summary>
 		/// Unpacks the archive (through the host's IHelpers.Unzip) next to the destination, then
-		/// moves its content there: the single top folder's content unless leaveTopDirectory is
+		/// copies its content there: the single top folder's content unless leaveTopDirectory is
 		/// set. With overwrite an existing destination is removed first.
 		/// </summary>
 		public static bool InstallArchive (out string destinationDir, string name, string archivePath, bool leaveTopDirectory, bool overwrite, string destinationRelativePath, params string [] targetPaths)
@@ -177,33 +177,13 @@ namespace Xamarin.Installer.AndroidSDK
 
 				if (overwrite && Directory.Exists (destinationDir))
 					Directory.Delete (destinationDir, true);
-				Directory.CreateDirectory (destinationDir);
-				foreach (string dir in Directory.GetDirectories (source))
-					MoveEntry (dir, Path.Combine (destinationDir, Path.GetFileName (dir)), true);
-				foreach (string file in Directory.GetFiles (source))
-					MoveEntry (file, Path.Combine (destinationDir, Path.GetFileName (file)), false);
+				CommonUtilities.MoveDirectory (source, destinationDir, true, true, false, null);
 			} finally {
 				CommonUtilities.DeleteDirectoryRecursively (unpacked);
 			}
 
 			Logger.Info ("Installed {0} into {1}", name, destinationDir);
 			return true;
-		}
-
-		static void MoveEntry (string source, string target, bool isDirectory)
-		{
-			if (isDirectory) {
-				if (!Directory.Exists (target)) {
-					Directory.Move (source, target);
-					return;
-				}
-				foreach (string entry in Directory.GetFileSystemEntries (source))
-					MoveEntry (entry, Path.Combine (target, Path.GetFileName (entry)), Directory.Exists (entry));
-				return;
-			}
-			if (File.Exists (target))
-				File.Delete (target);
-			File.Move (source, target);
 		}
 	}
 }

@@ -210,10 +210,9 @@ namespace Xamarin.Web.Installer
 
 		static string DownloadString (string url)
 		{
-			using (var client = new WebClient ()) {
-				client.Headers [HttpRequestHeader.UserAgent] = UserAgent;
-				client.Encoding = Encoding.UTF8;
-				return client.DownloadString (url);
+			using (var ms = new MemoryStream ()) {
+				DownloadUrl (url, (length, response, output, state) => response.CopyTo (output), false, outputStream: ms);
+				return Encoding.UTF8.GetString (ms.ToArray ());
 			}
 		}
 

@@ -212,7 +212,9 @@ namespace Xamarin.Web.Installer
 		{
 			using (var ms = new MemoryStream ()) {
 				DownloadUrl (url, (length, response, output, state) => response.CopyTo (output), false, outputStream: ms);
-				return Encoding.UTF8.GetString (ms.ToArray ());
+				ms.Position = 0;
+				using (var reader = new StreamReader (ms, Encoding.UTF8))
+					return reader.ReadToEnd ();
 			}
 		}
 

@@ -22,6 +22,7 @@ public sealed class InstallerRun : IDisposable
 		System.Diagnostics.Process.Start ("chmod", "+x " + Path.Combine (bin, "msiexec")).WaitForExit ();
 		Environment.SetEnvironmentVariable ("PATH", bin + ":" + Environment.GetEnvironmentVariable ("PATH"));
 		Environment.SetEnvironmentVariable ("INSTALLER_SERVER_URL", Server.BaseUrl);
+		Environment.SetEnvironmentVariable ("ANALYTICS_TRACK_URL", Server.BaseUrl + "track");
 
 		Server.Files ["/files/tool.msi"] = Encoding.ASCII.GetBytes ("not a real msi");
 		Server.Files ["/Windows/Universal/InstallationManifest.xml"] = Encoding.UTF8.GetBytes (
@@ -64,5 +65,18 @@ public class InstallerTests : IClassFixture <InstallerRun>
 			Thread.Sleep (100);
 		Assert.Contains ("POST /log/Hello", run.Server.Requests);
 		Assert.Contains (run.Server.Requests, r => r.StartsWith ("POST /log/Log", StringComparison.Ordinal));
+	}
+
+	[Fact]
+	public void AnErrorSendsAnAnalyticsEventToTheTrackServer ()
+	{
+		Xamarin.Web.Installer.Log.Error ("disk full");
+		string body = null;
+		for (int i = 0; i < 50 && !run.Server.TrackBodies.TryPeek (out body); i++)
+			Thread.Sleep (100);
+		Assert.StartsWith ("data=", body);
+		string json = Encoding.UTF8.GetString (Convert.FromBase64String (body.Substring (5, body.IndexOf ('&') - 5)));
+		Assert.Contains ("\"event\":\"installCrashed\"", json);
+		Assert.Contains ("\"failureOther\":\"disk full\"", json);
 	}
 }

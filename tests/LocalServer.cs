@@ -15,6 +15,7 @@ sealed class LocalServer : IDisposable
 	readonly HttpListener listener = new HttpListener ();
 	public readonly ConcurrentDictionary <string, byte[]> Files = new ConcurrentDictionary <string, byte[]> ();
 	public readonly ConcurrentQueue <string> Requests = new ConcurrentQueue <string> ();
+	public readonly ConcurrentQueue <string> TrackBodies = new ConcurrentQueue <string> ();
 	public string BaseUrl { get; }
 
 	public LocalServer ()
@@ -44,6 +45,10 @@ sealed class LocalServer : IDisposable
 			if (ctx.Request.HttpMethod == "POST" && path.StartsWith ("/log/", StringComparison.Ordinal)) {
 				ctx.Response.Headers [HttpResponseHeader.ETag] = "\"session-1\"";
 				body = Encoding.UTF8.GetBytes ("{\"Status\":1}");
+			} else if (ctx.Request.HttpMethod == "POST" && path == "/track") {
+				using (var reader = new StreamReader (ctx.Request.InputStream))
+					TrackBodies.Enqueue (reader.ReadToEnd ());
+				body = Encoding.UTF8.GetBytes ("1");
 			} else if (!Files.TryGetValue (path, out body)) {
 				ctx.Response.StatusCode = 404;
 				body = new byte [0];

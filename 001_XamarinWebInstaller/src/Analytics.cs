@@ -27,6 +27,10 @@ namespace Xamarin.Web.Installer
 
 		public static void SetMode(AnalyticsEnable mode)
 		{
+			if (mode == AnalyticsEnable.Yes)
+				Tracker.Enable ();
+			else if (mode == AnalyticsEnable.No)
+				Tracker.Disable ();
 		}
 
 		public static void Init(
@@ -56,18 +60,21 @@ namespace Xamarin.Web.Installer
 			commonProperties["debugBuild"] = Utilities.IsDebugBuild ? "1" : "0";
 
 			commonProperties["installerVersion"] = Utilities.GetInstallerVersionString();
+
+			Tracker.Init (token, userId, enabled, commonProperties);
 		}
 
 		public static void Event(string name, Dictionary<string, object> properties = null)
 		{
 			if (Enabled)
 			{
-				string.IsNullOrEmpty(name);
+				Tracker.Event (name, properties);
 			}
 		}
 
 		public static void Stop()
 		{
+			Tracker.Stop ();
 		}
 	}
 }

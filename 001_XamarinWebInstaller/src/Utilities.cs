@@ -20,6 +20,7 @@ using System.Text;
 using Ionic.Zip;
 using Microsoft.Win32;
 using Xamarin.Analytics;
+using Xamarin.Analytics.MixPanel;
 using Xamarin.Installer.AndroidSDK;
 using Xamarin.Installer.Common;
 using Xamarin.Web.Installer.Installer;
@@ -131,6 +132,7 @@ namespace Xamarin.Web.Installer
 			Directory.CreateDirectory (Path.GetDirectoryName (LogFilePath));
 			Log.RegisterLogger (new FileLogger (LogFilePath));
 			Log.RegisterLogger (new RemoteLogger (ServerBaseUrl + "log", analytics));
+			Analytics.Init (MixPanelConstants.Token, MachineId, analytics);
 		}
 
 		public static void LogStatus (InstallationStatus status, InstallationFailureCause cause = InstallationFailureCause.None, bool keepInstallInfo = false, Exception taskManagerException = null)

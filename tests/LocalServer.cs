@@ -6,6 +6,9 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
+// The runs share the process environment that points the program at a server.
+[assembly: Xunit.CollectionBehavior (DisableTestParallelization = true)]
+
 /// <summary>
 /// A download and logging server on 127.0.0.1 for the tests: serves the files it is given by
 /// path, answers the remote logger's posts and records every request.

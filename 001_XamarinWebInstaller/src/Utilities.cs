@@ -51,13 +51,20 @@ namespace Xamarin.Web.Installer
 
 		public static string ServerBaseUrl {
 			get {
-				string url = Environment.GetEnvironmentVariable ("INSTALLER_SERVER_URL");
-				if (String.IsNullOrEmpty (url))
-					url = ConfigurationManager.AppSettings ["ServerBaseUrl"];
-				if (String.IsNullOrEmpty (url))
-					url = Constants.XamarinInstallerDownloadsBaseUrl;
+				string url = GetSetting ("INSTALLER_SERVER_URL", "ServerBaseUrl", Constants.XamarinInstallerDownloadsBaseUrl);
 				return url.EndsWith ("/", StringComparison.Ordinal) ? url : url + "/";
 			}
+		}
+
+		/// <summary>
+		/// The environment variable when set, else the app setting, else the fallback.
+		/// </summary>
+		public static string GetSetting (string variable, string appSetting, string fallback)
+		{
+			string value = Environment.GetEnvironmentVariable (variable);
+			if (String.IsNullOrEmpty (value))
+				value = ConfigurationManager.AppSettings [appSetting];
+			return String.IsNullOrEmpty (value) ? fallback : value;
 		}
 
 		public static OperatingSystemInfo OSInformation => Config.OSInformation;

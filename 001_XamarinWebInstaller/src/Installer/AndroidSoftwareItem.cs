@@ -276,6 +276,14 @@ namespace Xamarin.Web.Installer.Installer
 			{
 				output = null;
 				try {
+					// The offline builder packs the manifests, so they are kept in the downloads
+					// directory.
+					if (InstallationState.Instance.OfflineBuildMode) {
+						string path = Utilities.DownloadUrl (url.ToString (), DoDownload, false, null, 60000);
+						owner.detectionDownloads.Add (path);
+						output = File.ReadAllText (path);
+						return true;
+					}
 					using (var ms = new MemoryStream ()) {
 						Utilities.DownloadUrl (url.ToString (), DoDownload, true, null, 60000, ms);
 						ms.Seek (0, SeekOrigin.Begin);
@@ -405,6 +413,15 @@ namespace Xamarin.Web.Installer.Installer
 				return "Google";
 			}
 		}
+
+		/// <summary>
+		/// Local paths of the manifests fetched while building an offline installer.
+		/// </summary>
+		public override List <string> NoInstallDownloadedPaths {
+			get { return detectionDownloads; }
+		}
+
+		readonly List <string> detectionDownloads = new List <string> ();
 
 		/// <summary>
 		/// Default private SDK folder under the local base path; Init may replace the per-instance
@@ -633,8 +650,15 @@ namespace Xamarin.Web.Installer.Installer
 				}
 			}
 
-			if (installer == null)
-				installer = new AndroidSDKInstaller (new SDKInstallerHelpers (this) { IsCaseSensitiveFileSystem = false }, true);
+			if (installer == null) {
+				// A manifest naming the Google repository uses it and its add-ons list.
+				string repoUrl = Info.RepositoryUrl as string;
+				installer = new AndroidSDKInstaller (new SDKInstallerHelpers (this) { IsCaseSensitiveFileSystem = false }, String.IsNullOrEmpty (repoUrl));
+				if (!String.IsNullOrEmpty (repoUrl)) {
+					installer.BaseRepositoryURL = repoUrl.Substring (0, repoUrl.LastIndexOf ('/') + 1);
+					installer.GoogleRepositoryManifestNameFormat = Path.GetFileName (new Uri (repoUrl).LocalPath);
+				}
+			}
 
 			if (installationSet != null)
 				return;

@@ -82,7 +82,7 @@ namespace OfflineDownloader
 
 		string GetSevenZipURL ()
 		{
-			return DEFAULT_7ZIP_URL;
+			return Utilities.GetSetting ("OFFLINE_7ZIP_URL", "SevenZipUrl", DEFAULT_7ZIP_URL);
 		}
 
 		/// <summary>
@@ -772,11 +772,12 @@ namespace OfflineDownloader
 			builderComponents = new List <OfflineBuilderComponent> ();
 			Step ("Determining download size");
 			totalSize = 0;
-			ulong size = Utilities.GetDownloadSize (DOTNET_FX_INSTALLER_URL);
+			string dotNetFxUrl = Utilities.GetSetting ("OFFLINE_DOTNET_FX_URL", "DotNetFxInstallerUrl", DOTNET_FX_INSTALLER_URL);
+			ulong size = Utilities.GetDownloadSize (dotNetFxUrl);
 
 			builderComponents.Add (new OfflineBuilderComponent {
 				Name = String.Format (".NET {0} FX", DOTNET_FX_VERSION),
-				Url = DOTNET_FX_INSTALLER_URL,
+				Url = dotNetFxUrl,
 				Size = size,
 				TargetFileName = DOTNET_FX_INSTALLER_NAME
 			});

@@ -70,6 +70,6 @@ public class AndroidSdkTests
 		}
 
 		Assert.True (state.Proceed);
-		Assert.True (installer.FindInstance (sdk).Selected);
+		Assert.True (installer.DiscoveredSdkInstances [0].Selected);
 	}
 }

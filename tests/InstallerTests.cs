@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using Xunit;
 
 /// <summary>
@@ -13,6 +14,7 @@ public sealed class InstallerRun : IDisposable
 {
 	internal readonly LocalServer Server = new LocalServer ();
 	public readonly string MsiexecLog = Path.Combine (Path.GetTempPath (), "msiexec-" + Guid.NewGuid ().ToString ("N") + ".txt");
+	public readonly string AndroidSdkDir = Path.Combine (Path.GetTempPath (), "android-" + Guid.NewGuid ().ToString ("N"));
 	public readonly int ExitCode;
 
 	public InstallerRun ()
@@ -27,9 +29,26 @@ public sealed class InstallerRun : IDisposable
 		Server.Files ["/files/tool.msi"] = Encoding.ASCII.GetBytes ("not a real msi");
 		Server.Files ["/Windows/Universal/InstallationManifest.xml"] = Encoding.UTF8.GetBytes (
 			"<Updates><Update><Name>Sample Tool</Name><GenericName>SAMPLE</GenericName><Version>1.0</Version>" +
-			"<Url>" + Server.BaseUrl + "files/tool.msi</Url></Update></Updates>");
+			"<Url>" + Server.BaseUrl + "files/tool.msi</Url></Update>" + Server.AddAndroidRepository (AndroidSdkDir) + "</Updates>");
 
+		new Thread (ChooseTheTemporarySdk) { IsBackground = true }.Start ();
 		ExitCode = (int) typeof (WindowsInstaller.Handlers).Assembly.EntryPoint.Invoke (null, new object [] { new string [0] });
+	}
+
+	/// <summary>
+	/// Answers the Android SDK selection dialog with the manifest's temporary target folder.
+	/// </summary>
+	void ChooseTheTemporarySdk ()
+	{
+		for (bool chosen = false; !chosen; Thread.Sleep (200)) {
+			Form form = Application.OpenForms.Cast <Form> ().FirstOrDefault (f => f.IsHandleCreated && f.AcceptButton != null);
+			form?.Invoke ((Action) (() => {
+				ListBox sdks = form.Controls.Find ("SdkLocations", true).OfType <ListBox> ().Single ();
+				sdks.SelectedItem = AndroidSdkDir;
+				form.AcceptButton.PerformClick ();
+				chosen = true;
+			}));
+		}
 	}
 
 	public void Dispose ()
@@ -71,12 +90,16 @@ public class InstallerTests : IClassFixture <InstallerRun>
 	public void AnErrorSendsAnAnalyticsEventToTheTrackServer ()
 	{
 		Xamarin.Web.Installer.Log.Error ("disk full");
-		string body = null;
-		for (int i = 0; i < 50 && !run.Server.TrackBodies.TryPeek (out body); i++)
+		Func <string, string> decode = body => Encoding.UTF8.GetString (Convert.FromBase64String (body.Substring (5, body.IndexOf ('&') - 5)));
+		for (int i = 0; i < 50 && !run.Server.TrackBodies.Any (b => decode (b).Contains ("\"failureOther\":\"disk full\"")); i++)
 			Thread.Sleep (100);
-		Assert.StartsWith ("data=", body);
-		string json = Encoding.UTF8.GetString (Convert.FromBase64String (body.Substring (5, body.IndexOf ('&') - 5)));
-		Assert.Contains ("\"event\":\"installCrashed\"", json);
-		Assert.Contains ("\"failureOther\":\"disk full\"", json);
+		Assert.Contains (run.Server.TrackBodies.Select (decode), json => json.Contains ("\"event\":\"installCrashed\"") && json.Contains ("\"failureOther\":\"disk full\""));
+	}
+
+	[Fact]
+	public void InstallsTheAndroidSdkIntoTheManifestTargetFolder ()
+	{
+		Assert.True (File.Exists (Path.Combine (run.AndroidSdkDir, "platforms", "android-19", "android.jar")));
+		Assert.True (File.Exists (Path.Combine (run.AndroidSdkDir, "tools", "source.properties")));
 	}
 }

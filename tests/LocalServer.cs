@@ -63,6 +63,39 @@ sealed class LocalServer : IDisposable
 		}
 	}
 
+	const string Sdk = "xmlns:sdk=\"http://schemas.android.com/sdk/android/repository/12\"";
+
+	/// <summary>
+	/// Serves a Google repository with one platform, android-19, and an empty system image site,
+	/// and returns the manifest's Android SDK item installing into targetDir.
+	/// </summary>
+	public string AddAndroidRepository (string targetDir = null)
+	{
+		Files ["/android/repository-12.xml"] = Encoding.UTF8.GetBytes (
+			"<sdk:sdk-repository " + Sdk + "><sdk:platform><sdk:version>4.4</sdk:version><sdk:api-level>19</sdk:api-level><sdk:revision>4</sdk:revision>" +
+			"<sdk:archives><sdk:archive><sdk:size>4</sdk:size><sdk:url>android-19_r04.zip</sdk:url></sdk:archive></sdk:archives></sdk:platform></sdk:sdk-repository>");
+		Files ["/android/addons_list-2.xml"] = Encoding.UTF8.GetBytes (
+			"<sdk:sdk-addons-list " + Sdk + "><sdk:sys-img-site><sdk:url>images/sys-img.xml</sdk:url></sdk:sys-img-site></sdk:sdk-addons-list>");
+		Files ["/android/images/sys-img.xml"] = Encoding.UTF8.GetBytes ("<sdk:sdk-sys-img " + Sdk + "/>");
+		Files ["/android/android-19_r04.zip"] = Zip (("android-4.4/android.jar", new byte [0]));
+		Files ["/android/sdk.zip"] = Zip (("tools/source.properties", Encoding.ASCII.GetBytes ("Pkg.Revision=24.4.1\n")));
+		return "<Update><Name>Android SDK</Name><GenericName>ASDK</GenericName><Version>24.4.1</Version><Url>" + BaseUrl + "android/sdk.zip</Url>" +
+			(targetDir == null ? "" : "<TargetDir>" + targetDir + "</TargetDir>") +
+			"<RepositoryUrl>" + BaseUrl + "android/repository-12.xml</RepositoryUrl><Platforms>19</Platforms>" +
+			"<AVD><Name>Phone</Name><BasePlatform>19</BasePlatform><SystemImageKinds>google_apis</SystemImageKinds></AVD></Update>";
+	}
+
+	public static byte[] Zip (params (string Name, byte[] Data)[] entries)
+	{
+		using (var zip = new Ionic.Zip.ZipFile ())
+		using (var ms = new MemoryStream ()) {
+			foreach (var entry in entries)
+				zip.AddEntry (entry.Name, entry.Data);
+			zip.Save (ms);
+			return ms.ToArray ();
+		}
+	}
+
 	public void Dispose ()
 	{
 		listener.Close ();

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
-using Ionic.Zip;
 using Xunit;
 
 /// <summary>
@@ -16,8 +15,6 @@ using Xunit;
 /// </summary>
 public class OfflineBuildTests
 {
-	const string Sdk = "xmlns:sdk=\"http://schemas.android.com/sdk/android/repository/12\"";
-
 	[Fact]
 	public void OfflineBuildPacksTheDownloadsIntoTheOutputFile ()
 	{
@@ -25,16 +22,7 @@ public class OfflineBuildTests
 		string output = Path.Combine (dir, "Offline.exe");
 		using (var server = new LocalServer ()) {
 			string b = server.BaseUrl;
-			server.Files ["/offline/InstallationManifest.xml"] = Encoding.UTF8.GetBytes (
-				"<Updates><Update><Name>Android SDK</Name><GenericName>ASDK</GenericName><Version>24.4.1</Version>" +
-				"<RepositoryUrl>" + b + "android/repository-12.xml</RepositoryUrl><Platforms>19</Platforms><AVD><Name>Phone</Name><BasePlatform>19</BasePlatform><SystemImageKinds>google_apis</SystemImageKinds></AVD></Update></Updates>");
-			server.Files ["/android/repository-12.xml"] = Encoding.UTF8.GetBytes (
-				"<sdk:sdk-repository " + Sdk + "><sdk:platform><sdk:version>4.4</sdk:version><sdk:api-level>19</sdk:api-level><sdk:revision>4</sdk:revision>" +
-				"<sdk:archives><sdk:archive><sdk:size>4</sdk:size><sdk:url>android-19_r04.zip</sdk:url></sdk:archive></sdk:archives></sdk:platform></sdk:sdk-repository>");
-			server.Files ["/android/addons_list-2.xml"] = Encoding.UTF8.GetBytes (
-				"<sdk:sdk-addons-list " + Sdk + "><sdk:sys-img-site><sdk:url>images/sys-img.xml</sdk:url></sdk:sys-img-site></sdk:sdk-addons-list>");
-			server.Files ["/android/images/sys-img.xml"] = Encoding.UTF8.GetBytes ("<sdk:sdk-sys-img " + Sdk + "/>");
-			server.Files ["/android/android-19_r04.zip"] = Encoding.ASCII.GetBytes ("p-19");
+			server.Files ["/offline/InstallationManifest.xml"] = Encoding.UTF8.GetBytes ("<Updates>" + server.AddAndroidRepository () + "</Updates>");
 			server.Files ["/dotnet/dotNetFx40_Full_setup.exe"] = Encoding.ASCII.GetBytes ("setup");
 			server.Files ["/7zip/7za920.zip"] = SevenZipArchive (dir);
 			Environment.SetEnvironmentVariable ("INSTALLER_SERVER_URL", b);
@@ -75,12 +63,7 @@ public class OfflineBuildTests
 			" var p = System.Diagnostics.Process.Start (new System.Diagnostics.ProcessStartInfo (\"7za\", s) { UseShellExecute = false });" +
 			" p.WaitForExit (); return p.ExitCode; } }");
 		Assert.Empty (result.Errors);
-		using (var zip = new ZipFile ())
-		using (var ms = new MemoryStream ()) {
-			zip.AddFile (exe, "");
-			zip.Save (ms);
-			return ms.ToArray ();
-		}
+		return LocalServer.Zip (("7za.exe", File.ReadAllBytes (exe)));
 	}
 
 	static void PressStartThenClose ()

@@ -480,6 +480,7 @@ namespace Xamarin.Web.Installer.Installer
 			if (!string.IsNullOrEmpty (backingObject))
 				privateSdkTargetPath = backingObject;
 
+			InitForPlatform (info);
 			UpdateManualInstallationEnvironment ();
 		}
 
@@ -667,7 +668,7 @@ namespace Xamarin.Web.Installer.Installer
 			NdkInfo ndk = Info.NDK;
 			// Discovery runs before the installation set is built and before NeedsUpdate reads
 			// DiscoveredSdkInstances; it gets the wanted SDK version and the NDK target folder.
-			installer.Discover (Info.Version as string, null, ndk != null ? ndk.TargetDir : null, true);
+			installer.Discover (Info.Version as string, privateSdkTargetPaths, ndk != null ? ndk.TargetDir : null, true);
 
 			// One entry per non-blank platform: "15,19,21" gives three entries, "15,,21" two, each
 			// with system images from CreateSystemImageSet.

@@ -41,6 +41,8 @@ namespace WindowsInstaller
 				return false;
 
 			var items = iis.SoftwareItems.Values.OfType <BaseSoftwareItem> ().ToList ();
+			// Detection leaves the downloads to be queued once the interactions are answered.
+			bool enqueueAfterInteractions = iis.UserInteractionNeeded;
 			foreach (IUserInteractionState state in iis.UserInteractions.ToList ()) {
 				if (state.IsVisible () && !ShowInteraction (state))
 					return false;
@@ -49,6 +51,8 @@ namespace WindowsInstaller
 					return false;
 			}
 
+			if (enqueueAfterInteractions)
+				items.Where (i => i.NeedsInstall).ToList ().ForEach (i => i.EnqueueDownloads ());
 			if (!tm.StartDownloads ())
 				return false;
 

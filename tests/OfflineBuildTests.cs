@@ -46,6 +46,7 @@ public class OfflineBuildTests
 		string list = Process.Start (new ProcessStartInfo ("7za", "l \"" + archive + "\"") { UseShellExecute = false, RedirectStandardOutput = true }).StandardOutput.ReadToEnd ();
 		Assert.Contains ("dotNetFx40_Full_setup.exe", list);
 		Assert.Contains (Path.Combine ("files", "android-19_r04.zip"), list);
+		Assert.Contains (Path.Combine ("files", "sdk.zip"), list);
 		Assert.Contains (Path.Combine ("files", "addons_list-2.xml"), list);
 		Assert.Contains (Path.Combine ("installer", "WindowsInstaller.exe.config"), list);
 	}

@@ -1641,7 +1641,11 @@ namespace Xamarin.Web.Installer.Installer
 				throw new InvalidOperationException ("Installation set hasn't been initialized yet");
 
 			try {
-				return installer.GetDownloadItems (installationSet).Select (aurl => aurl.Url.ToString ()).ToList ();
+				List <string> urls = installer.GetDownloadItems (installationSet).Select (aurl => aurl.Url.ToString ()).ToList ();
+				// With no SDK chosen the main SDK archive is not in the set; a fresh SDK needs it.
+				if (installationSet.MainSdkUrl == null && !String.IsNullOrEmpty (Info.Url as string))
+					urls.Insert (0, Info.Url as string);
+				return urls;
 			} catch (Exception ex) {
 				throw new InstallException (Xamarin_Web_Installer_Installer_AndroidSoftwareItem.CouldNotGetComponentList, ex);
 			}

@@ -26,6 +26,9 @@ namespace WindowsInstaller
 			Utilities.CreateAndRegisterLoggers (AnalyticsEnable.Yes);
 			try {
 				return RunInstaller () ? 0 : 1;
+			} catch (InstallException ex) {
+				Log.Exception ("Installation stopped", ex);
+				return 1;
 			} finally {
 				TasksManager.Instance.Stop ();
 				Log.QuitWriters ();

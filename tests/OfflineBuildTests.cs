@@ -76,8 +76,10 @@ public class OfflineBuildTests
 					foreach (Button button in form.Controls.OfType <FlowLayoutPanel> ().SelectMany (p => p.Controls.OfType <Button> ())) {
 						if (button.Text == "Start" && button.Enabled)
 							button.PerformClick ();
-						else if (button.Text == "Close" && (closed = true))
+						else if (button.Text == "Close") {
 							button.PerformClick ();
+							closed = true;
+						}
 					}
 				}));
 			}

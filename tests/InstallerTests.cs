@@ -71,7 +71,7 @@ public class InstallerTests : IClassFixture <InstallerRun>
 	{
 		Assert.Equal (0, run.ExitCode);
 		Assert.Contains ("GET /Windows/Universal/InstallationManifest.xml", run.Server.Requests);
-		Assert.Contains ("GET /files/tool.msi", run.Server.Requests);
+		Assert.Single (run.Server.Requests, r => r == "GET /files/tool.msi");
 		string args = File.ReadAllText (run.MsiexecLog);
 		Assert.Contains ("/i", args);
 		Assert.Contains ("tool.msi", args);

@@ -54,8 +54,9 @@ namespace WindowsInstaller
 					return false;
 			}
 
+			// Items detected before the first interaction was pending were queued by detection.
 			if (enqueueAfterInteractions)
-				items.Where (i => i.NeedsInstall).ToList ().ForEach (i => i.EnqueueDownloads ());
+				items.Where (i => i.NeedsInstall && i.DownloadItem == null).ToList ().ForEach (i => i.EnqueueDownloads ());
 			if (!tm.StartDownloads ())
 				return false;
 

@@ -13,16 +13,12 @@ using Xunit;
 public sealed class InstallerRun : IDisposable
 {
 	internal readonly LocalServer Server = new LocalServer ();
-	public readonly string MsiexecLog = Path.Combine (Path.GetTempPath (), "msiexec-" + Guid.NewGuid ().ToString ("N") + ".txt");
+	public readonly string MsiexecLog = PutMsiexecOnPath ();
 	public readonly string AndroidSdkDir = Path.Combine (Path.GetTempPath (), "android-" + Guid.NewGuid ().ToString ("N"));
 	public readonly int ExitCode;
 
 	public InstallerRun ()
 	{
-		string bin = Directory.CreateDirectory (Path.Combine (Path.GetTempPath (), "fake-bin-" + Guid.NewGuid ().ToString ("N"))).FullName;
-		File.WriteAllText (Path.Combine (bin, "msiexec"), "#!/bin/sh\necho \"$@\" > '" + MsiexecLog + "'\n");
-		System.Diagnostics.Process.Start ("chmod", "+x " + Path.Combine (bin, "msiexec")).WaitForExit ();
-		Environment.SetEnvironmentVariable ("PATH", bin + ":" + Environment.GetEnvironmentVariable ("PATH"));
 		Environment.SetEnvironmentVariable ("INSTALLER_SERVER_URL", Server.BaseUrl);
 		Environment.SetEnvironmentVariable ("ANALYTICS_TRACK_URL", Server.BaseUrl + "track");
 
@@ -31,20 +27,33 @@ public sealed class InstallerRun : IDisposable
 			"<Updates><Update><Name>Sample Tool</Name><GenericName>SAMPLE</GenericName><Version>1.0</Version>" +
 			"<Url>" + Server.BaseUrl + "files/tool.msi</Url></Update>" + Server.AddAndroidRepository (AndroidSdkDir) + "</Updates>");
 
-		new Thread (ChooseTheTemporarySdk) { IsBackground = true }.Start ();
+		new Thread (() => ChooseSdk (AndroidSdkDir)) { IsBackground = true }.Start ();
 		ExitCode = (int) typeof (WindowsInstaller.Handlers).Assembly.EntryPoint.Invoke (null, new object [] { new string [0] });
 	}
 
 	/// <summary>
-	/// Answers the Android SDK selection dialog with the manifest's temporary target folder.
+	/// Puts first on PATH an msiexec that writes its arguments to the returned file.
 	/// </summary>
-	void ChooseTheTemporarySdk ()
+	public static string PutMsiexecOnPath ()
+	{
+		string log = Path.Combine (Path.GetTempPath (), "msiexec-" + Guid.NewGuid ().ToString ("N") + ".txt");
+		string bin = Directory.CreateDirectory (Path.Combine (Path.GetTempPath (), "fake-bin-" + Guid.NewGuid ().ToString ("N"))).FullName;
+		File.WriteAllText (Path.Combine (bin, "msiexec"), "#!/bin/sh\necho \"$@\" > '" + log + "'\n");
+		System.Diagnostics.Process.Start ("chmod", "+x " + Path.Combine (bin, "msiexec")).WaitForExit ();
+		Environment.SetEnvironmentVariable ("PATH", bin + ":" + Environment.GetEnvironmentVariable ("PATH"));
+		return log;
+	}
+
+	/// <summary>
+	/// Answers the Android SDK selection dialog with the given folder.
+	/// </summary>
+	public static void ChooseSdk (string sdkDir)
 	{
 		for (bool chosen = false; !chosen; Thread.Sleep (200)) {
 			Form form = Application.OpenForms.Cast <Form> ().FirstOrDefault (f => f.IsHandleCreated && f.AcceptButton != null);
 			form?.Invoke ((Action) (() => {
 				ListBox sdks = form.Controls.Find ("SdkLocations", true).OfType <ListBox> ().Single ();
-				sdks.SelectedItem = AndroidSdkDir;
+				sdks.SelectedItem = sdkDir;
 				form.AcceptButton.PerformClick ();
 				chosen = true;
 			}));

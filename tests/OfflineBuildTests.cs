@@ -10,21 +10,26 @@ using Xunit;
 
 /// <summary>
 /// Runs WindowsInstaller.exe --offline-build in its own application domain, so it is the entry
-/// assembly, against a local server with an Android SDK item; the builder window's Start and Close
-/// buttons are pressed as a user would.
+/// assembly, against a local server with an .msi item and an Android SDK item; the builder
+/// window's Start and Close buttons are pressed as a user would. The server is gone afterwards.
 /// </summary>
-public class OfflineBuildTests
+public sealed class OfflineBuild
 {
-	[Fact]
-	public void OfflineBuildPacksTheDownloadsIntoTheOutputFile ()
+	public readonly string Dir = Directory.CreateDirectory (Path.Combine (Path.GetTempPath (), "offline-" + Guid.NewGuid ().ToString ("N"))).FullName;
+	public readonly string AndroidSdkDir = Path.Combine (Path.GetTempPath (), "android-" + Guid.NewGuid ().ToString ("N"));
+	public readonly string Packed, List;
+	internal readonly string [] Requests;
+
+	public OfflineBuild ()
 	{
-		string dir = Directory.CreateDirectory (Path.Combine (Path.GetTempPath (), "offline-" + Guid.NewGuid ().ToString ("N"))).FullName;
-		string output = Path.Combine (dir, "Offline.exe");
+		string output = Path.Combine (Dir, "Offline.exe");
 		using (var server = new LocalServer ()) {
 			string b = server.BaseUrl;
-			server.Files ["/offline/InstallationManifest.xml"] = Encoding.UTF8.GetBytes ("<Updates>" + server.AddAndroidRepository () + "</Updates>");
+			server.Files ["/files/offline-tool.msi"] = Encoding.ASCII.GetBytes ("not a real msi");
+			server.Files ["/offline/InstallationManifest.xml"] = Encoding.UTF8.GetBytes ("<Updates><Update><Name>Offline Tool</Name><GenericName>SAMPLE</GenericName>" +
+				"<Version>1.0</Version><Url>" + b + "files/offline-tool.msi</Url></Update>" + server.AddAndroidRepository (AndroidSdkDir) + "</Updates>");
 			server.Files ["/dotnet/dotNetFx40_Full_setup.exe"] = Encoding.ASCII.GetBytes ("setup");
-			server.Files ["/7zip/7za920.zip"] = SevenZipArchive (dir);
+			server.Files ["/7zip/7za920.zip"] = SevenZipArchive (Dir);
 			Environment.SetEnvironmentVariable ("INSTALLER_SERVER_URL", b);
 			Environment.SetEnvironmentVariable ("OFFLINE_7ZIP_URL", b + "7zip/7za920.zip");
 			Environment.SetEnvironmentVariable ("OFFLINE_DOTNET_FX_URL", b + "dotnet/dotNetFx40_Full_setup.exe");
@@ -33,22 +38,21 @@ public class OfflineBuildTests
 			AppDomain domain = AppDomain.CreateDomain ("offline-build", null, new AppDomainSetup { ApplicationBase = bin });
 			domain.DoCallBack (PressStartThenClose);
 			domain.ExecuteAssembly (Path.Combine (bin, "WindowsInstaller.exe"), new [] { "--offline-build", "--output=" + output, "--manifest=" + b + "offline/InstallationManifest.xml" });
-			Assert.Contains ("GET /android/android-19_r04.zip", server.Requests);
+			Requests = server.Requests.ToArray ();
 		}
 
 		byte[] packed = File.ReadAllBytes (output);
-		string text = Encoding.GetEncoding (28591).GetString (packed);
-		Assert.StartsWith ("Stand-in for the 7-Zip self-extractor", text);
-		Assert.Contains ("RunProgram=\"installer\\WindowsInstaller.exe\"", text);
-		int start = text.IndexOf ("7z\xBC\xAF\x27\x1C", StringComparison.Ordinal);
-		string archive = Path.Combine (dir, "packed.7z");
+		Packed = Encoding.GetEncoding (28591).GetString (packed);
+		int start = Packed.IndexOf ("7z\xBC\xAF\x27\x1C", StringComparison.Ordinal);
+		string archive = Path.Combine (Dir, "packed.7z");
 		File.WriteAllBytes (archive, packed.Skip (start).ToArray ());
-		string list = Process.Start (new ProcessStartInfo ("7za", "l \"" + archive + "\"") { UseShellExecute = false, RedirectStandardOutput = true }).StandardOutput.ReadToEnd ();
-		Assert.Contains ("dotNetFx40_Full_setup.exe", list);
-		Assert.Contains (Path.Combine ("files", "android-19_r04.zip"), list);
-		Assert.Contains (Path.Combine ("files", "sdk.zip"), list);
-		Assert.Contains (Path.Combine ("files", "addons_list-2.xml"), list);
-		Assert.Contains (Path.Combine ("installer", "WindowsInstaller.exe.config"), list);
+		List = SevenZip ("l \"" + archive + "\"");
+		SevenZip ("x -o\"" + Path.Combine (Dir, "extracted") + "\" \"" + archive + "\"");
+	}
+
+	static string SevenZip (string args)
+	{
+		return Process.Start (new ProcessStartInfo ("7za", args) { UseShellExecute = false, RedirectStandardOutput = true }).StandardOutput.ReadToEnd ();
 	}
 
 	/// <summary>
@@ -84,5 +88,46 @@ public class OfflineBuildTests
 				}));
 			}
 		}) { IsBackground = true }.Start ();
+	}
+}
+
+public class OfflineBuildTests : IClassFixture <OfflineBuild>
+{
+	readonly OfflineBuild build;
+
+	public OfflineBuildTests (OfflineBuild build)
+	{
+		this.build = build;
+	}
+
+	[Fact]
+	public void OfflineBuildPacksTheDownloadsIntoTheOutputFile ()
+	{
+		Assert.Contains ("GET /android/android-19_r04.zip", build.Requests);
+		Assert.StartsWith ("Stand-in for the 7-Zip self-extractor", build.Packed);
+		Assert.Contains ("RunProgram=\"installer\\WindowsInstaller.exe\"", build.Packed);
+		Assert.Contains ("dotNetFx40_Full_setup.exe", build.List);
+		Assert.Contains (Path.Combine ("files", "android-19_r04.zip"), build.List);
+		Assert.Contains (Path.Combine ("files", "sdk.zip"), build.List);
+		Assert.Contains (Path.Combine ("files", "addons_list-2.xml"), build.List);
+		Assert.Contains (Path.Combine ("installer", "WindowsInstaller.exe.config"), build.List);
+	}
+
+	/// <summary>
+	/// The packed installer, started from the extracted tree with its own config, installs from
+	/// the packed files with no server.
+	/// </summary>
+	[Fact]
+	public void ThePackedInstallerInstallsFromItsFilesWithNoServer ()
+	{
+		string msiexecLog = InstallerRun.PutMsiexecOnPath ();
+		string installer = Path.Combine (build.Dir, "extracted", "installer");
+		AppDomain domain = AppDomain.CreateDomain ("offline-install", null, new AppDomainSetup {
+			ApplicationBase = installer, ConfigurationFile = Path.Combine (installer, "WindowsInstaller.exe.config") });
+		domain.SetData ("sdk", build.AndroidSdkDir);
+		domain.DoCallBack (() => new Thread (() => InstallerRun.ChooseSdk ((string) AppDomain.CurrentDomain.GetData ("sdk"))) { IsBackground = true }.Start ());
+		Assert.Equal (0, domain.ExecuteAssembly (Path.Combine (installer, "WindowsInstaller.exe")));
+		Assert.Contains ("offline-tool.msi", File.ReadAllText (msiexecLog));
+		Assert.True (File.Exists (Path.Combine (build.AndroidSdkDir, "platforms", "android-19", "android.jar")));
 	}
 }

@@ -92,7 +92,8 @@ namespace Xamarin.Web.Installer
 					try {
 						// When offline this also completes InitialTask with false, so waiters are
 						// released before the fallback below runs.
-						bool networking = DoDetectNetworkConnectivity (initialTaskCompletionSource);
+						// The offline installer reads everything from its offline store.
+						bool networking = iis.OfflineMode || DoDetectNetworkConnectivity (initialTaskCompletionSource);
 						if (!networking) {
 							Log.Info ("No network connectivity. Falling back to embedded manifest. Software might be older versions than currently published!");
 							Utilities.FallBackToEmbeddedManifest (iis);

@@ -172,12 +172,31 @@ namespace Xamarin.Web.Installer
 			}
 		}
 
+		/// <summary>
+		/// The manifest and sizes come from the server, or in offline mode from the offline store.
+		/// </summary>
+		static string ManifestBaseUrl => InstallationState.Instance.OfflineMode ? new Uri (InstallationState.Instance.OfflineStorePath + Path.DirectorySeparatorChar).AbsoluteUri : ServerBaseUrl;
+
+		/// <summary>
+		/// The offline installer's manifest names its packed files file://ROOT/name (see
+		/// OfflineInstallerCreator.RewriteManifestUrls); they lie by name in the offline store.
+		/// </summary>
+		static WebRequest CreateRequest (string url)
+		{
+			if (url.StartsWith ("file://ROOT/", StringComparison.OrdinalIgnoreCase))
+				url = new Uri (Path.Combine (InstallationState.Instance.OfflineStorePath, Uri.UnescapeDataString (Path.GetFileName (new Uri (url).AbsolutePath)))).AbsoluteUri;
+			WebRequest request = WebRequest.Create (url);
+			if (request is HttpWebRequest http)
+				http.UserAgent = UserAgent;
+			return request;
+		}
+
 		public static ulong GetDownloadSize (string url)
 		{
 			try {
-				var request = (HttpWebRequest) WebRequest.Create (url);
-				request.Method = "HEAD";
-				request.UserAgent = UserAgent;
+				WebRequest request = CreateRequest (url);
+				if (request is HttpWebRequest)
+					request.Method = "HEAD";
 				using (var response = request.GetResponse ())
 					return response.ContentLength > 0 ? (ulong) response.ContentLength : 0;
 			} catch (Exception ex) {
@@ -194,8 +213,7 @@ namespace Xamarin.Web.Installer
 		/// </summary>
 		public static string DownloadUrl (string url, Action <long, Stream, Stream, object> copy, bool downloadToMemory, object userState = null, int timeout = 100000, Stream outputStream = null, string destFileName = null)
 		{
-			var request = (HttpWebRequest) WebRequest.Create (url);
-			request.UserAgent = UserAgent;
+			WebRequest request = CreateRequest (url);
 			request.Timeout = timeout;
 			using (var response = request.GetResponse ())
 			using (Stream responseStream = response.GetResponseStream ()) {
@@ -205,7 +223,7 @@ namespace Xamarin.Web.Installer
 				}
 
 				if (String.IsNullOrEmpty (destFileName))
-					destFileName = Path.GetFileName (new Uri (url).LocalPath);
+					destFileName = Path.GetFileName (request.RequestUri.LocalPath);
 				string path = Path.Combine (DownloadsDirectory, destFileName);
 				Directory.CreateDirectory (Path.GetDirectoryName (path));
 				using (Stream target = downloadToMemory ? (Stream) new MemoryStream () : File.Create (path)) {
@@ -242,14 +260,14 @@ namespace Xamarin.Web.Installer
 
 		#region Manifest, sizes and licenses
 		/// <summary>
-		/// The manifest's XML: from --manifest when given, else from the server; the embedded
-		/// copy when ForceManifestFromResources is set. The text is also saved to
-		/// DownloadsDirectory.
+		/// The manifest's XML: from --manifest when given, else from the server or the offline
+		/// store; the embedded copy when ForceManifestFromResources is set. The text is also saved
+		/// to DownloadsDirectory.
 		/// </summary>
 		public static string GetInstallerManifest ()
 		{
 			string xml = ForceManifestFromResources ? ReadEmbeddedText (Config.ManifestResourceName)
-				: DownloadString (String.IsNullOrEmpty (ForcedManifestUrl) ? ServerBaseUrl + ManifestDownloadRelativeURL : ForcedManifestUrl);
+				: DownloadString (String.IsNullOrEmpty (ForcedManifestUrl) ? ManifestBaseUrl + ManifestDownloadRelativeURL : ForcedManifestUrl);
 			Directory.CreateDirectory (DownloadsDirectory);
 			File.WriteAllText (Path.Combine (DownloadsDirectory, "InstallationManifest.xml"), xml);
 			return xml;
@@ -266,7 +284,7 @@ namespace Xamarin.Web.Installer
 		{
 			string xml;
 			try {
-				xml = DownloadString (ServerBaseUrl + Config.SizesDownloadRelativeURL);
+				xml = DownloadString (ManifestBaseUrl + Config.SizesDownloadRelativeURL);
 			} catch (WebException ex) {
 				Log.Warning ("Installation sizes not downloaded ({0}); using the embedded copy", ex.Message);
 				xml = GetEmbeddedInstallationSizes (localOnly: true, fallback: false);

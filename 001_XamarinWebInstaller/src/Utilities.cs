@@ -14,6 +14,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -442,15 +443,40 @@ namespace Xamarin.Web.Installer
 			}
 		}
 
+		/// <summary>
+		/// True when Visual Studio started the installer, that is, its parent process is devenv.
+		/// </summary>
 		public static bool RunningFromVS ()
 		{
 			try {
-				using (var current = Process.GetCurrentProcess ())
-					return Process.GetProcessesByName ("devenv").Any (vs => vs.StartTime <= current.StartTime);
+				using (Process parent = Process.GetProcessById (ParentProcessId ()))
+					return String.Equals (parent.ProcessName, "devenv", StringComparison.OrdinalIgnoreCase);
 			} catch (Exception) {
 				return false;
 			}
 		}
+
+		static int ParentProcessId ()
+		{
+			// Off Windows the parent's id follows "pid (name) state" in /proc/self/stat.
+			if (Environment.OSVersion.Platform == PlatformID.Unix) {
+				string stat = File.ReadAllText ("/proc/self/stat");
+				return Int32.Parse (stat.Substring (stat.LastIndexOf (')') + 2).Split (' ') [1]);
+			}
+			var info = new ProcessBasicInformation ();
+			using (Process current = Process.GetCurrentProcess ())
+				NtQueryInformationProcess (current.Handle, 0, ref info, Marshal.SizeOf (info), out int length);
+			return info.InheritedFromUniqueProcessId.ToInt32 ();
+		}
+
+		[StructLayout (LayoutKind.Sequential)]
+		struct ProcessBasicInformation
+		{
+			public IntPtr ExitStatus, PebBaseAddress, AffinityMask, BasePriority, UniqueProcessId, InheritedFromUniqueProcessId;
+		}
+
+		[DllImport ("ntdll.dll")]
+		static extern int NtQueryInformationProcess (IntPtr process, int informationClass, ref ProcessBasicInformation information, int length, out int returnLength);
 
 		public static void OpenUrlInDefaultBrowser (string url)
 		{

@@ -44,19 +44,23 @@ namespace WindowsInstaller
 				return false;
 
 			var items = iis.SoftwareItems.Values.OfType <BaseSoftwareItem> ().ToList ();
-			// Detection leaves the downloads to be queued once the interactions are answered.
-			bool enqueueAfterInteractions = iis.UserInteractionNeeded;
 			foreach (IUserInteractionState state in iis.UserInteractions.ToList ()) {
-				if (state.IsVisible () && !ShowInteraction (state))
-					return false;
+				// OK shows the page again while its interaction is not completed, such as while
+				// Visual Studio still runs.
+				if (state.IsVisible ()) {
+					do {
+						if (!ShowInteraction (state))
+							return false;
+					} while (!state.IsCompleted ());
+				}
 				(state.Owner as BaseSoftwareItem)?.UserInteractionComplete (state);
 				if (state.AbortInstallation)
 					return false;
 			}
 
-			// Items detected before the first interaction was pending were queued by detection.
-			if (enqueueAfterInteractions)
-				items.Where (i => i.NeedsInstall && i.DownloadItem == null).ToList ().ForEach (i => i.EnqueueDownloads ());
+			// Detection queued the items it met before an interaction was pending; the rest are
+			// queued once the interactions are answered.
+			items.Where (i => i.NeedsInstall && i.DownloadItem == null).ToList ().ForEach (i => i.EnqueueDownloads ());
 			if (!tm.StartDownloads ())
 				return false;
 

@@ -46,13 +46,16 @@ public sealed class OfflineBuild
 		int start = Packed.IndexOf ("7z\xBC\xAF\x27\x1C", StringComparison.Ordinal);
 		string archive = Path.Combine (Dir, "packed.7z");
 		File.WriteAllBytes (archive, packed.Skip (start).ToArray ());
-		List = SevenZip ("l \"" + archive + "\"");
-		SevenZip ("x -o\"" + Path.Combine (Dir, "extracted") + "\" \"" + archive + "\"");
+		List = Output ("7za", "l \"" + archive + "\"");
+		Output ("7za", "x -o\"" + Path.Combine (Dir, "extracted") + "\" \"" + archive + "\"");
 	}
 
-	static string SevenZip (string args)
+	/// <summary>
+	/// What the program writes to its standard output.
+	/// </summary>
+	internal static string Output (string file, string args)
 	{
-		return Process.Start (new ProcessStartInfo ("7za", args) { UseShellExecute = false, RedirectStandardOutput = true }).StandardOutput.ReadToEnd ();
+		return Process.Start (new ProcessStartInfo (file, args) { UseShellExecute = false, RedirectStandardOutput = true }).StandardOutput.ReadToEnd ();
 	}
 
 	/// <summary>

@@ -54,14 +54,13 @@ public class VisualStudioTests
 			new System.CodeDom.Compiler.CompilerParameters (new [] { Path.Combine (bin, "Xamarin.Web.Installer.dll") }, exe) { GenerateExecutable = true },
 			"static class P { static void Main () { System.Console.Write (Xamarin.Web.Installer.Utilities.RunningFromVS ()); } }");
 		Assert.Empty (compiled.Errors);
-		Func <string, string, string> run = (file, args) => Process.Start (new ProcessStartInfo (file, args) { UseShellExecute = false, RedirectStandardOutput = true }).StandardOutput.ReadToEnd ();
 		Process vs = Process.Start (Devenv ("/bin/sleep"), "600");
 		try {
-			Assert.Equal ("False", run ("mono", "\"" + exe + "\""));
+			Assert.Equal ("False", OfflineBuild.Output ("mono", "\"" + exe + "\""));
 		} finally {
 			Stop (vs);
 		}
-		Assert.Equal ("True", run (Devenv ("/bin/sh"), "-c 'mono \"" + exe + "\"; true'"));
+		Assert.Equal ("True", OfflineBuild.Output (Devenv ("/bin/sh"), "-c 'mono \"" + exe + "\"; true'"));
 	}
 
 	/// <summary>

@@ -200,6 +200,7 @@ namespace Xamarin.Web.Installer {
 					if (q.IsEmpty) {
 						totalToDownload = 0;
 						downloadedSoFar = 0;
+						previousDownloadedSoFar = 0;
 					}
 				}
 

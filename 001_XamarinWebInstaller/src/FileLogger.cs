@@ -22,7 +22,7 @@ namespace Xamarin.Web.Installer {
 			if (createParentDirectory && !File.Exists (outputPath)) {
 				string dir = Path.GetDirectoryName (outputPath);
 
-				if (!Directory.Exists (dir))
+				if (!String.IsNullOrEmpty (dir) && !Directory.Exists (dir))
 					Directory.CreateDirectory (dir);
 			}
 		}

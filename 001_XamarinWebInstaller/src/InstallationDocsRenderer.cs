@@ -46,7 +46,7 @@ namespace Xamarin.Web.Installer
 		/// </summary>
 		bool                                                                               inList;
 		/// <summary>
-		/// Set while a Repeat tag renders its body; repeatItem holds the current encoded value for
+		/// Set while a Repeat tag renders its body; repeatItem holds the current value for
 		/// RepeatItem tags to emit.
 		/// </summary>
 		bool                                                                               inRepeat;
@@ -218,7 +218,7 @@ body {
 
 			XmlElement title = doc.CreateElement ("div");
 			title.SetAttribute ("class", "itemTitle");
-			title.AppendChild (doc.CreateTextNode (item.Name.HtmlEncode ()));
+			title.AppendChild (doc.CreateTextNode (item.Name));
 			container.InsertBefore (title, container.FirstChild);
 
 			parent.AppendChild (container);
@@ -262,23 +262,24 @@ body {
 					continue;
 				}
 
-				// Example: an element <InstallDir/> with no handler becomes the encoded text of
-				// the item's InstallDir variable.
+				// Example: an element <InstallDir/> with no handler becomes the text of the
+				// item's InstallDir variable, which the writer escapes.
 				string value = item.GetDocVariableValue (node.Name);
 				if (String.IsNullOrEmpty (value)) {
 					continue;
 				}
-				parent.AppendChild (doc.CreateTextNode (value.HtmlEncode ()));
+				parent.AppendChild (doc.CreateTextNode (value));
 			}
 		}
 
 		/// <summary>
 		/// Produces &lt;ol&gt; only when the trimmed type is exactly 'ol', compared
-		/// case-sensitively; any other or missing type gives &lt;ul&gt;. The finally block clears
-		/// inList even when a child throws.
+		/// case-sensitively; any other or missing type gives &lt;ul&gt;. The finally block restores
+		/// the enclosing list's inList even when a child throws.
 		/// </summary>
 		void HandleListTag (Installer.ISoftwareItem item, XmlDocument doc, XmlElement parent, XmlElement self)
 		{
+			bool outerInList = inList;
 			inList = true;
 			try {
 				string type = self.GetAttribute ("type").SafeTrim ();
@@ -296,7 +297,7 @@ body {
 				RenderItemRecursively (item, doc, list, self);
 				parent.AppendChild (list);
 			} finally {
-				inList = false;
+				inList = outerInList;
 			}
 		}
 
@@ -321,6 +322,8 @@ body {
 		/// </summary>
 		void HandleRepeatTag (Installer.ISoftwareItem item, XmlDocument doc, XmlElement parent, XmlElement self)
 		{
+			bool outerInRepeat = inRepeat;
+			string outerRepeatItem = repeatItem;
 			inRepeat = true;
 			repeatItem = null;
 
@@ -348,9 +351,9 @@ body {
 							continue;
 						}
 
-						// Values are HTML-encoded here and emitted unchanged by
-						// HandleRepeatItemTag.
-						items.Add (add.HtmlEncode ());
+						// HandleRepeatItemTag emits the values as text, which the writer
+						// escapes.
+						items.Add (add);
 					}
 				} else {
 					throw SyntaxError ("Repeat", "Unsupported format '{0}'", format);
@@ -367,8 +370,8 @@ body {
 					RenderItemRecursively (item, doc, parent, self);
 				}
 			} finally {
-				inRepeat = false;
-				repeatItem = null;
+				inRepeat = outerInRepeat;
+				repeatItem = outerRepeatItem;
 			}
 		}
 
@@ -664,7 +667,7 @@ body {
 		{
 			// With no resolver, the doctype's DTD URL is never fetched.
 			doc.XmlResolver = null;
-			doc.AppendChild (doc.CreateXmlDeclaration ("1.0", enc.EncodingName, string.Empty));
+			doc.AppendChild (doc.CreateXmlDeclaration ("1.0", enc.WebName, string.Empty));
 			doc.AppendChild (doc.CreateDocumentType ("html", "-//W3C//DTD XHTML 1.0 Strict//EN", "http://www.w3.org/TR/xhtml1/DTD/xhtml1-strict.dtd", null));
 
 			XmlElement html = doc.CreateElement ("html");
@@ -672,7 +675,6 @@ body {
 			doc.AppendChild (html);
 
 			XmlElement head = doc.CreateElement ("head");
-			html.RemoveAllAttributes ();
 			html.AppendChild (head);
 
 			// Document title

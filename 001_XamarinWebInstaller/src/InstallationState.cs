@@ -532,11 +532,12 @@ namespace Xamarin.Web.Installer
                 }
             }
 
-            // Items and the name map are built in temporaries and assigned to the fields only
-            // after disabling is done, so the fields never expose an unfiltered map.
+            // Updates, items and the name map are built in temporaries and assigned to the fields
+            // only after disabling is done, so the fields never expose an unfiltered map and a
+            // failed parse leaves the lists to be parsed again on the next read.
             var tmpItems = new Dictionary <UpdateInfo, ISoftwareItem> ();
             var tmpItemMap = new Dictionary <string, ISoftwareItem> (StringComparer.Ordinal);
-            updateList = new List <UpdateInfo> ();
+            var tmpUpdateList = new List <UpdateInfo> ();
             var doc = new XmlDocument ();
             // No external DTDs or entities are fetched while the manifest loads.
             doc.XmlResolver = null;
@@ -554,7 +555,7 @@ namespace Xamarin.Web.Installer
                     continue;
 
                 var update = new UpdateInfo (element, updateId++);
-                updateList.Add (update);
+                tmpUpdateList.Add (update);
                 var item = GetSoftwareItem (update);
                 tmpItems [update] = item;
                 // When two updates share a GenericName, the name map keeps the first one while
@@ -576,7 +577,7 @@ namespace Xamarin.Web.Installer
                 // Only the first update whose GenericName matches exactly is removed. Example: if
                 // one update lists "HAXM", the first HAXM update leaves SoftwareItems and the name
                 // map but stays in updateList. A name with no match is skipped.
-                UpdateInfo disableThis = updateList.Find (u => String.Compare (u.GenericName, id, StringComparison.Ordinal) == 0);
+                UpdateInfo disableThis = tmpUpdateList.Find (u => String.Compare (u.GenericName, id, StringComparison.Ordinal) == 0);
                 if (disableThis == null)
                     continue;
 
@@ -587,6 +588,7 @@ namespace Xamarin.Web.Installer
                     tmpItemMap.Remove (id);
             }
 
+            updateList = tmpUpdateList;
             softwareItems = tmpItems;
             softwareItemMap = tmpItemMap;
             ItemsLoaded = true;

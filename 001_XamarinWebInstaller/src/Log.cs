@@ -4,13 +4,15 @@
  * WriteToLoggers then hides mapped strings, stamps level and data on a context, and queues it. The
  * worker drains the queue every 100 ms and hands each context to every registered logger whose
  * trigger level allows it, or to a fallback file when none is registered. Error and Exception also
- * raise an analytics event. The worker is a foreground thread, so it keeps the process running
- * until QuitWriters stops the loggers and sets quit.
+ * raise an analytics event with the same hidden strings. The worker is a foreground thread, so it
+ * keeps the process running until QuitWriters sets quit, waits for it to deliver what is queued
+ * and stops the loggers.
  */
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Threading;
 
@@ -43,6 +45,10 @@ namespace Xamarin.Web.Installer
         /// Set by QuitWriters; WriterWorker checks it between passes to end its loop.
         /// </summary>
         static bool quit = false;
+        /// <summary>
+        /// The WriterWorker thread, which QuitWriters waits for.
+        /// </summary>
+        static readonly Thread writerThread;
 
         /// <summary>
         /// Maps text to hide to its replacement; applied to every logged message that is not a file
@@ -55,10 +61,10 @@ namespace Xamarin.Web.Installer
         static Log ()
         {
             AnonimizationMappings = new ConcurrentDictionary <string, string> (StringComparer.Ordinal);
-            var worker = new Thread (WriterWorker) {
+            writerThread = new Thread (WriterWorker) {
                 IsBackground = false
             };
-            worker.Start ();
+            writerThread.Start ();
         }
 
         /// <summary>
@@ -178,7 +184,7 @@ namespace Xamarin.Web.Installer
 
         /// <summary>
         /// When analytics is enabled, every error also sends an installCrashed event carrying the
-        /// formatted message before the message is queued.
+        /// formatted message, with the mapped strings hidden, before the message is queued.
         /// </summary>
         public static void Error (string format, IErrorContext context, params object[] parms)
         {
@@ -188,7 +194,7 @@ namespace Xamarin.Web.Installer
 
             if (Analytics.Enabled) {
                 var data = new Dictionary <string, object> (StringComparer.Ordinal) {
-                    { "failureOther", msg }
+                    { "failureOther", Anonymize (msg) }
                 };
                 Analytics.Event ("installCrashed", data);
             }
@@ -234,7 +240,7 @@ namespace Xamarin.Web.Installer
 
             if (Analytics.Enabled && ex != null) {
                 var data = new Dictionary <string, object> (StringComparer.Ordinal) {
-                    { "failureException", ex.GetType ().FullName + ": " + ex.Message }
+                    { "failureException", ex.GetType ().FullName + ": " + Anonymize (ex.Message) }
                 };
                 Analytics.Event ("installCrashed", data);
             }
@@ -306,12 +312,14 @@ namespace Xamarin.Web.Installer
         }
 
         /// <summary>
-        /// For each logger, sets Quit and waits up to 15 seconds for its worker thread; a timeout
-        /// or exception is reported through WriteFallback, and the next logger is still handled.
-        /// Only after all loggers does setting quit stop the central worker.
+        /// Sets quit and waits for the central worker to hand over everything queued, then for
+        /// each logger sets Quit and waits up to 15 seconds for its worker thread; a timeout or
+        /// exception is reported through WriteFallback, and the next logger is still handled.
         /// </summary>
         public static void QuitWriters ()
         {
+            quit = true;
+            writerThread.Join ();
             foreach (var kvp in loggers) {
                 ILogger logger = kvp.Value;
 
@@ -334,7 +342,6 @@ namespace Xamarin.Web.Installer
                     #pragma warning restore 0618
                 }
             }
-            quit = true;
         }
 
         /// <summary>
@@ -360,6 +367,15 @@ namespace Xamarin.Web.Installer
             catch (Exception ex) {
                 return "Exception '" + ex.GetType () + "' caught while trying to format: " + format;
             }
+        }
+
+        /// <summary>
+        /// The text with every non-empty key in AnonimizationMappings replaced, as WriteToLoggers
+        /// does it, for what leaves the log through analytics.
+        /// </summary>
+        static string Anonymize (string text)
+        {
+            return AnonimizationMappings.Where (m => !String.IsNullOrEmpty (m.Key)).Aggregate (text, (t, m) => t.Replace (m.Key, m.Value));
         }
 
         /// <summary>
@@ -395,12 +411,12 @@ namespace Xamarin.Web.Installer
         }
 
         /// <summary>
-        /// Drains everything queued, then sleeps 100 ms. Setting quit takes effect only between
-        /// passes, and anything queued after the final pass is not delivered.
+        /// Drains everything queued, then sleeps 100 ms. Once quit is set the loop ends at the
+        /// first pass that finds the queue empty, so anything queued before is still delivered.
         /// </summary>
         static void WriterWorker ()
         {
-            while (!quit) {
+            while (!quit || !logMessageQueue.IsEmpty) {
                 while (!logMessageQueue.IsEmpty) {
                     IErrorContext context;
 

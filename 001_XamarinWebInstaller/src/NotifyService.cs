@@ -106,6 +106,7 @@ namespace Xamarin.Web.Installer
 				if (!items.Contains (item))
 					return;
 			
+				item.Changed -= ItemChanged;
 				items.Remove (item);
 			}
 		}
@@ -128,12 +129,12 @@ namespace Xamarin.Web.Installer
 				switch (item.Kind) {
 				case NotificationKind.Progress:
 					// A progress change passes only when at least 1000 ms have passed since the
-					// stopwatch last restarted; a dropped change restarts it, while a forwarded
+					// stopwatch last restarted; a forwarded change restarts it, while a dropped
 					// one does not.
-					if (watch.ElapsedMilliseconds < 1000) {
-						watch.Restart ();
+					if (watch.ElapsedMilliseconds < 1000)
 						return;
-					}
+
+					watch.Restart ();
 
 					break;
 					

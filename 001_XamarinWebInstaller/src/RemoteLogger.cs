@@ -283,7 +283,7 @@ namespace Xamarin.Web.Installer
 		
 		/// <summary>
 		/// Opens a session by posting installation, machine and OS details; the out argument writes
-		/// the ETag token straight into logSessionToken.
+		/// the ETag token straight into logSessionToken, which a failed attempt clears again.
 		/// </summary>
 		bool SayHello (string url)
 		{
@@ -313,6 +313,7 @@ namespace Xamarin.Web.Installer
 				// A missing or non-Accepted response counts as a failed attempt; an exception
 				// returns false without counting.
 				if (!ret || reportResponse == null || reportResponse.Status != ReportItemStatus.Accepted) {
+					logSessionToken = null;
 					failedHelloAttempts++;
 					LogInternalError ("Message item not delivered.", null);
 					if (reportResponse == null)
@@ -324,6 +325,7 @@ namespace Xamarin.Web.Installer
 				}
 			} catch (Exception ex) {
 				ret = false;
+				logSessionToken = null;
 				LogInternalError ("Session start unsuccessful. Exception thrown.", ex);
 			}
 
@@ -399,6 +401,7 @@ namespace Xamarin.Web.Installer
 				string strTag = resp.Headers [HttpResponseHeader.ETag];
 				if (String.IsNullOrEmpty (strTag)) {
 					LogInternalError ("Invalid response from the server.", null);
+					resp.Close ();
 					return false;
 				}
 				

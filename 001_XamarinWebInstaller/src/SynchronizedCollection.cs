@@ -119,16 +119,19 @@ namespace Xamarin.Web.Installer
 		}
 
 		/// <summary>
-		/// Returns false when the item is not found; otherwise removes its first occurrence.
+		/// Returns false when the item is not found; otherwise removes its first occurrence. The
+		/// lookup and the removal share one lock hold, so the index cannot go stale.
 		/// </summary>
 		public bool Remove (T item)
 		{
-			int index = IndexOf (item);
-			if (index == -1)
-				return false;
+			lock (syncRoot) {
+				int index = IndexOf (item);
+				if (index == -1)
+					return false;
 
-			RemoveItem (index);
-			return true;
+				RemoveItem (index);
+				return true;
+			}
 		}
 
 		public void RemoveAt (int index)
@@ -306,8 +309,11 @@ namespace Xamarin.Web.Installer
 		void IList.Remove (object value)
 		{
 			CheckWritable (list);
-			int index = IndexOf (ConvertItem (value));
-			RemoveItem (index);
+			lock (syncRoot) {
+				int index = IndexOf (ConvertItem (value));
+				if (index != -1)
+					RemoveItem (index);
+			}
 		}
 
 		bool ICollection.IsSynchronized {

@@ -100,19 +100,14 @@ namespace Xamarin.Web.Installer
 							return;
 						}
 
-						// Fetching and detection run only while the state reports no items loaded;
-						// otherwise the task completes at once with true.
-						if (!iis.ItemsLoaded) {
-							OnInitialTaskProgress ("Retrieving installation manifest");
-							// The online manifest is applied through SetInstallationPath, then
-							// sizes are fetched and DetectComponents evaluates the resulting item
-							// set.
-							var iss = Utilities.GetInstallerManifest ();
-							iis.SetInstallationPath (iss, false);
-							iis.InstallationSizes = Utilities.GetInstallationSizes ();
+						OnInitialTaskProgress ("Retrieving installation manifest");
+						// The online manifest is applied through SetInstallationPath, then sizes
+						// are fetched and DetectComponents evaluates the resulting item set.
+						var iss = Utilities.GetInstallerManifest ();
+						iis.SetInstallationPath (iss, false);
+						iis.InstallationSizes = Utilities.GetInstallationSizes ();
 
-							DetectComponents ();
-						}
+						DetectComponents ();
 						OnInitialTaskProgress ("Initial tasks completed");
 						initialTaskCompletionSource.TrySetResult (true);
 					} catch (Exception e2) {
@@ -433,7 +428,7 @@ namespace Xamarin.Web.Installer
 				string shortRequiredVersion = si.VersionShort;
 				string fullRequiredVersion = si.VersionFull;
 
-				Utilities.LogStatus (InstallationStatus.Successful, InstallationFailureCause.Other);
+				Utilities.LogStatus (InstallationStatus.InProgress);
 
 				if (upToDate) {
 					si.DetectionResult = SoftwareItemDetectionResult.Present;

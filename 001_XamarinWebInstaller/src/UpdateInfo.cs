@@ -447,7 +447,7 @@ namespace Xamarin.Web.Installer
 			if (SystemImageOptions == null)
 				SystemImageOptions = new AndroidSystemImageOptions ();
 
-			if (element.LocalName == "SystemImageTags") {
+			if (String.Compare (element.LocalName, "SystemImageTags", StringComparison.OrdinalIgnoreCase) == 0) {
 				if (element.GetAttributeValue <bool> ("downloadAll", out bool all))
 					SystemImageOptions.DownloadAllTags = all;
 
@@ -537,16 +537,16 @@ namespace Xamarin.Web.Installer
 				avd.MainKeys = tmpB;
 
 			if (element.GetChildValue ("GPU", out tmpB))
-				avd.GPUEnabled = true;
+				avd.GPUEnabled = tmpB;
 
 			if (element.GetChildValue ("OrientationSensor", out tmpB))
-				avd.OrientationSensor = true;
+				avd.OrientationSensor = tmpB;
 
 			if (element.GetChildValue ("ProximitySensor", out tmpB))
-				avd.ProximitySensor = true;
+				avd.ProximitySensor = tmpB;
 
 			if (element.GetChildValue ("TrackBall", out tmpB))
-				avd.TrackBall = true;
+				avd.TrackBall = tmpB;
 
 			if (element.GetChildValue ("DPad", out tmpB))
 				avd.DPad = tmpB;

@@ -69,9 +69,10 @@ namespace Xamarin.Installer.AndroidSDK
 
         /// <summary>
         /// With no SDK root or no readable package revision, returns true without marking the
-        /// component present. An installed API level at or above the descriptor's counts as
-        /// current. Below it, for example installed 23 against 24, the result depends on whether
-        /// the descriptor's Revision parses to a higher version than the installed one.
+        /// component present. An installed API level above the descriptor's counts as current, and
+        /// one below it, for example installed 23 against 24, is outdated. At the same level the
+        /// result depends on whether the descriptor's Revision parses to a higher version than the
+        /// installed one.
         /// </summary>
         protected override bool Detect (string androidSdkRoot)
         {
@@ -92,12 +93,10 @@ namespace Xamarin.Installer.AndroidSDK
             if (!props.GetProperty ("AndroidVersion.ApiLevel", out uint apiLevel))
                 apiLevel = 0;
 
-            if (apiLevel >= ApiLevel) {
-                NeedsUpdate = false;
-                return false;
-            }
+            if (apiLevel > ApiLevel)
+                return SetNeedsUpdateForDetect (false);
 
-            return SetNeedsUpdateForDetect (AndroidExtensions.TryParseAsAndroidVersion (Revision, true) > v);
+            return SetNeedsUpdateForDetect (apiLevel < ApiLevel || AndroidExtensions.TryParseAsAndroidVersion (Revision, true) > v);
         }
 
         /// <summary>

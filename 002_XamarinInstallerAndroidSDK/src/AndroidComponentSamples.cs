@@ -87,13 +87,13 @@ namespace Xamarin.Installer.AndroidSDK
 
 			if (!props.GetProperty <uint> ("AndroidVersion.ApiLevel", out uint sLevel))
 				sLevel = 0;
-			// An installed level at or above the catalogue level never needs an update, as with
-			// installed 24 against catalogue 23. Otherwise, as with 22 against 23, the package
-			// revisions decide.
-			if (sLevel >= ApiLevel)
+			// An installed level above the catalogue level never needs an update, as with installed
+			// 24 against catalogue 23, and a lower one, as with 22 against 23, always does. At the
+			// same level the package revisions decide.
+			if (sLevel > ApiLevel)
 				return SetNeedsUpdateForDetect (false);
 
-			return SetNeedsUpdateForDetect (Revision.TryParseAsAndroidVersion (true) > revision);
+			return SetNeedsUpdateForDetect (sLevel < ApiLevel || Revision.TryParseAsAndroidVersion (true) > revision);
 		}
 
 		/// <summary>

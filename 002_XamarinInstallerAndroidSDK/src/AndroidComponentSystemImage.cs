@@ -126,10 +126,10 @@ namespace Xamarin.Installer.AndroidSDK
 			if (!props.GetProperty <string> ("SystemImage.Abi", out string abi) || String.IsNullOrEmpty (abi))
 				return true;
 
-			// A case-insensitive ABI match, such as "x86" against "X86", means no update. A
-			// different ABI falls back to comparing revisions.
+			// With a case-insensitive ABI match, such as "x86" against "X86", a newer catalogue
+			// revision means an update. A different ABI also falls back to comparing revisions.
 			if (String.Compare (abi, AbiString, StringComparison.OrdinalIgnoreCase) == 0)
-				return SetNeedsUpdateForDetect (false);
+				return SetNeedsUpdateForDetect (Revision.TryParseAsAndroidVersion (true) > revision);
 
 			return SetNeedsUpdateForDetect (Revision.TryParseAsAndroidVersion (true) > revision);
 		}

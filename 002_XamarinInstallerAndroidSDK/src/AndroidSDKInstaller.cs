@@ -473,7 +473,7 @@ namespace Xamarin.Installer.AndroidSDK
 					ret.Add (GetLicense (component.UsesLicense));
 					usedIds.Add (component.UsesLicense);
 				}
-				return true;
+				return false;
 			});
 
 			if (ret.Count < 0)
@@ -522,12 +522,14 @@ namespace Xamarin.Installer.AndroidSDK
 
 			AndroidComponentBuildTool buildTool = null;
 			if (installationSet.BuildToolVersion != null) {
-				// GetComponents filters to outdated components, so the lookup sees only build
-				// tools that need an update, and finding none throws. SingleOrDefault also throws
-				// if two outdated build tools parse to the requested version.
-				buildTool = GetComponents <AndroidComponentBuildTool> (instance).SingleOrDefault (c => c.Revision.TryParseAsAndroidVersion (extendZeroPart: true) == installationSet.BuildToolVersion);
+				// The lookup sees every build tool, and finding none throws; a current one is then
+				// dropped, as below. SingleOrDefault also throws if two build tools parse to the
+				// requested version.
+				buildTool = GetComponents <AndroidComponentBuildTool> (instance, null, false).SingleOrDefault (c => c.Revision.TryParseAsAndroidVersion (extendZeroPart: true) == installationSet.BuildToolVersion);
 				if (buildTool == null)
 					throw new InvalidOperationException (String.Format ("Build Tools v{0} not found in the Android SDK repository", installationSet.BuildToolVersion));
+				if (!buildTool.NeedsUpdate)
+					buildTool = null;
 			} else {
 				// Find the latest non-preview build tools
 				buildTool = GetComponents <AndroidComponentBuildTool> (instance, null, false).Where (c => !c.IsPreview).OrderByDescending (c => c.Revision.TryParseAsAndroidVersion (extendZeroPart: true)).FirstOrDefault (c => c != null);
@@ -813,11 +815,11 @@ namespace Xamarin.Installer.AndroidSDK
 				return false;
 
 			var pdesc = desc as AndroidPlatformDescriptor;
-			if (pdesc != null && installationSet.Platforms.Any (c => String.Compare (c.ApiLevel, pdesc.ApiLevel, StringComparison.OrdinalIgnoreCase) == 0))
+			if (pdesc != null && installationSet.Platforms != null && installationSet.Platforms.Any (c => String.Compare (c.ApiLevel, pdesc.ApiLevel, StringComparison.OrdinalIgnoreCase) == 0))
 				return true;
 
 			var sdesc = desc as AndroidSystemImageDescriptor;
-			if (sdesc != null && installationSet.Platforms.Select (c => String.Compare (c.ApiLevel, sdesc.ApiLevel, StringComparison.OrdinalIgnoreCase) == 0 && c.SystemImages != null && c.SystemImages.Any (si => si.ABI == AndroidUtilities.StringToAbi (sdesc.Abi))).Any (c => c))
+			if (sdesc != null && installationSet.Platforms != null && installationSet.Platforms.Select (c => String.Compare (c.ApiLevel, sdesc.ApiLevel, StringComparison.OrdinalIgnoreCase) == 0 && c.SystemImages != null && c.SystemImages.Any (si => si.ABI == AndroidUtilities.StringToAbi (sdesc.Abi))).Any (c => c))
 				return true;
 
 			if (desc.IsEssential)
@@ -1202,8 +1204,9 @@ namespace Xamarin.Installer.AndroidSDK
 
 		/// <summary>
 		/// The extension chooses the method: on Windows, ".exe" runs the official installer and
-		/// returns once the registry reports an existing folder. ".zip" on any platform is unpacked
-		/// into the destination. For example, ".exe" on Mac reaches the final branch and throws.
+		/// returns once the registry reports an existing folder, and throws when it reports none.
+		/// ".zip" on any platform is unpacked into the destination. For example, ".exe" on Mac
+		/// reaches the final branch and throws.
 		/// </summary>
 		void InstallMainSdk (string archivePath, string destinationPath)
 		{
@@ -1215,6 +1218,7 @@ namespace Xamarin.Installer.AndroidSDK
 					Logger.Info ("Official Android SDK has been installed to {0}.", winTempPath);
 					return;
 				}
+				throw new InvalidOperationException ("Official Android SDK installer left no installation folder");
 			} else if (String.Compare (ext, ".zip", StringComparison.OrdinalIgnoreCase) == 0) {
 				InstallMainSdkFromZip (archivePath, destinationPath);
 				return;
@@ -1354,8 +1358,7 @@ namespace Xamarin.Installer.AndroidSDK
 					Logger.Info ("'Android SDK Core' has less than 100% of its files on disk. Update is necessary.");
 				// Mark the SDK as requiring update
 				sdkInstance.NeedsMainSDKUpdate = true;
-			} else
-				sdkInstance.NeedsMainSDKUpdate = false;
+			}
 		}
 
 		/// <summary>

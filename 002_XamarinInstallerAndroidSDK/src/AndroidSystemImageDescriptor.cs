@@ -79,8 +79,8 @@ namespace Xamarin.Installer.AndroidSDK
 				if (el == null)
 					continue;
 				// Upstream add-ons are always stored with Unsure set to false.
-				StoreAddon (GetChildWithDefault (el, nsmgr, "vendor-id", "", true),
-					    GetChildWithDefault (el, nsmgr, "vendor-display", "", true),
+				StoreAddon (GetChildWithDefault (el, nsmgr, "sdk:vendor-id", "", true),
+					    GetChildWithDefault (el, nsmgr, "sdk:vendor-display", "", true),
 					    TagId, TagDisplay, false);
 			}
 		}

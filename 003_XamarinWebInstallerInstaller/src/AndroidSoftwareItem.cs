@@ -307,6 +307,7 @@ namespace Xamarin.Web.Installer.Installer
 			IsInstalled = false;
 			NeedsInstall = true;
 			InstalledVersion = null;
+			UserInteractionRequired = false;
 
 			FetchManifest ();
 
@@ -628,7 +629,8 @@ namespace Xamarin.Web.Installer.Installer
 				foreach (XmlNode node in nodes) {
 					DownloadAndParseSystemImages (node, nsmgr, baseDownloadUrl);
 				}
-			} catch (Exception) {
+			} catch (Exception ex) {
+				Log.Exception ("Failed to read the Android system image manifests. Exception was thrown.", ex);
 			}
 		}
 
@@ -1590,8 +1592,7 @@ namespace Xamarin.Web.Installer.Installer
 						Log.Info ("API {0} Samples are missing", level);
 						ret.Add (component);
 						charter.DownloadSamples = true;
-					} else
-						charter.DownloadSamples = false;
+					}
 				}
 
 				// The NDK check does not depend on the SDK folder, so no path is passed to it.
@@ -2029,9 +2030,7 @@ namespace Xamarin.Web.Installer.Installer
 				items.Add (GetComponentDownloadUrl (component, baseDownloadUrl));
 			
 				AndroidComponentNDK ndk = new AndroidComponentNDK (Info.NDK);
-				if (ndk.AllURLs == null || ndk.AllURLs.Count == 0)
-					items.Add (GetComponentDownloadUrl (component, baseDownloadUrl));
-				else {
+				if (ndk.AllURLs != null) {
 					foreach (string url in ndk.AllURLs) {
 						if (!String.IsNullOrEmpty (url))
 							items.Add (url);

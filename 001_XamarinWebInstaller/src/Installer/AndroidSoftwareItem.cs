@@ -537,7 +537,7 @@ namespace Xamarin.Web.Installer.Installer
 			List <AndroidSystemImageAbi> abis = null;
 			List <string> tags = null;
 
-			List <AvdInfo> targetAvds = avds
+			List <AvdInfo> targetAvds = avds?
 			                            .Where (avd => String.Compare (avd.BasePlatform, platform, StringComparison.OrdinalIgnoreCase) == 0)
 			                            .ToList ();
 
@@ -698,16 +698,20 @@ namespace Xamarin.Web.Installer.Installer
 			IsInstalled = false;
 			NeedsInstall = true;
 			InstalledVersion = null;
+			UserInteractionRequired = false;
 
 			InitInstaller ();
 
 			List <AndroidSdkInstance> discoveredInstances = installer.DiscoveredSdkInstances;
-			// AVDs with no ABI get defaultABI before AvdImagesNeedUpdate walks their ABI and tag
-			// pairs; an AVD with an empty ABI list would otherwise never be checked.
-			foreach (var avd in Info.AVDs) {
+			// AVDs with no ABI get defaultABI, and those with no tag the "default" tag, before
+			// AvdImagesNeedUpdate walks their ABI and tag pairs; an AVD with an empty list would
+			// otherwise never be checked.
+			foreach (var avd in Info.AVDs ?? new List <AvdInfo> ()) {
 				if (avd != null) {
 					if (avd.ABIs == null || avd.ABIs.Count <= 0)
 						avd.ABIs = new List <AndroidSystemImageAbi> { defaultABI };
+					if (avd.Tags == null || avd.Tags.Count <= 0)
+						avd.Tags = new List <string> { "default" };
 				}
 			}
 			avdImagesNeedUpdate = AvdImagesNeedUpdate ();
@@ -1363,11 +1367,14 @@ namespace Xamarin.Web.Installer.Installer
 
 		/// <summary>
 		/// Uses info.Name or the default name, with spaces and tabs turned into underscores: "My
-		/// Phone" becomes "My_Phone".
+		/// Phone" becomes "My_Phone". A definition with several ABIs or tags gives each pair its
+		/// own name, such as "My_Phone_google_apis_X86".
 		/// </summary>
 		string GetAvdName (AvdInfo info, AndroidSystemImageAbi abi, string tagId)
 		{
 			string name = GetAvdConfig <string> (info.Name, DEFAULT_AVD_NAME).Replace (' ', '_').Replace ('\t', '_');
+			if (info.ABIs.Count > 1 || info.Tags.Count > 1)
+				return $"{name}_{tagId}_{abi}";
 			return $"{name}";
 		}
 
@@ -1384,8 +1391,9 @@ namespace Xamarin.Web.Installer.Installer
 			// BasePlatform "19" gives "android-19"; a null or empty value uses the default
 			// platform.
 			string platform       = "android-" + GetAvdConfig <string> (basePlatform, DEFAULT_AVD_PLATFORM);
-			// SdCardSize 512 gives "512M", which is passed to mksdcard and written as sdcard.size.
-			string sdPath         = GetAvdConfig <uint?> (info.SdCardSize) + "M";
+			// SdCardSize 512 gives "512M", which is passed to mksdcard and written as sdcard.size;
+			// without a size the AVD has no SD card.
+			string sdPath         = info.SdCardSize == null ? null : GetAvdConfig <uint?> (info.SdCardSize) + "M";
 			string ramSize        = GetAvdConfig <uint?> (info.RamSize, DEFAULT_AVD_RAM_SIZE);
 			string skin           = GetAvdConfig <string> (info.SkinName, DEFAULT_AVD_SKIN);
 
@@ -1598,26 +1606,28 @@ namespace Xamarin.Web.Installer.Installer
 
 			// mksdcard runs from the SDK's tools folder in a hidden window with a label, the size
 			// and the image path; a non-zero exit code logs its output and throws
-			// SDImageCreationFailed.
-			string mksdcard = Path.Combine (basePath, "tools", sdkComponents ["mksdcard"]);
-			try {
-				configPath = Path.Combine (avdPath, "sdcard.img");
-				Log.Debug ("Generating SD card image {0}", configPath);
-				int code = 0;
-				string output = CommonUtilities.RunCommand (null, mksdcard, out code, false, psi => {
-					psi.WindowStyle = ProcessWindowStyle.Hidden;
-				}, "-l X.A", sdPath, configPath);
+			// SDImageCreationFailed. An AVD without an SD card size gets no image.
+			if (sdPath != null) {
+				string mksdcard = Path.Combine (basePath, "tools", sdkComponents ["mksdcard"]);
+				try {
+					configPath = Path.Combine (avdPath, "sdcard.img");
+					Log.Debug ("Generating SD card image {0}", configPath);
+					int code = 0;
+					string output = CommonUtilities.RunCommand (null, mksdcard, out code, false, psi => {
+						psi.WindowStyle = ProcessWindowStyle.Hidden;
+					}, "-l", "X.A", sdPath, configPath);
 
-				if (code != 0) {
-					Log.Info ("{0} returned with error code {1}, output follows", mksdcard, code);
-					Log.Info (output);
-					throw new InstallException (Xamarin_Web_Installer_Installer_AndroidSoftwareItem.SDImageCreationFailed);
+					if (code != 0) {
+						Log.Info ("{0} returned with error code {1}, output follows", mksdcard, code);
+						Log.Info (output);
+						throw new InstallException (Xamarin_Web_Installer_Installer_AndroidSoftwareItem.SDImageCreationFailed);
+					}
+					Utilities.SetFileSystemEntryOwner (configPath, Utilities.UserName);
+				} catch (InstallException) {
+					throw;
+				} catch (Exception ex) {
+					throw new InstallException (Xamarin_Web_Installer_Installer_AndroidSoftwareItem.SDImageCreationFailed, ex);
 				}
-				Utilities.SetFileSystemEntryOwner (configPath, Utilities.UserName);
-			} catch (InstallException) {
-				throw;
-			} catch (Exception ex) {
-				throw new InstallException (Xamarin_Web_Installer_Installer_AndroidSoftwareItem.SDImageCreationFailed, ex);
 			}
 
 			Log.Debug ("AVD '{0}' created in '{1}'.", avdName, avdPath);

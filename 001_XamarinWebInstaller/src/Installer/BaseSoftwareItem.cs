@@ -527,6 +527,9 @@ namespace Xamarin.Web.Installer.Installer
 					}
 				} catch (Exception) {
 					throw;
+				} finally {
+					item.Completed -= ItemDownloadCompleted;
+					downloadEvents.Remove (item);
 				}
 			}
 		}

@@ -76,7 +76,7 @@ namespace Xamarin.Web.Installer.Installer {
 
 			Version updateVersion;
 			if (!Version.TryParse (Info.Version, out updateVersion)) {
-				Log.Error ("Failed to parse HAXM update version from {0}, will use version 0.0.0.0 instead");
+				Log.Error ("Failed to parse HAXM update version from {0}, will use version 0.0.0.0 instead", Info.Version);
 				updateVersion = new Version (0, 0, 0, 0);
 			}
 
@@ -186,6 +186,7 @@ namespace Xamarin.Web.Installer.Installer {
 			}
 
 			String instVersion = property.GetValue ("DisplayVersion") as String;
+			property.Close ();
 
 			if (instVersion == null) {
 				Log.Error ("Unable to detect version of the installed HAXM. No DisplayVersion registry key");
@@ -251,7 +252,7 @@ namespace Xamarin.Web.Installer.Installer {
 			if (cpus.Count > 0)
 				return cpus;
 
-			return QueryWMI ("win32_processor", "GenuineIntel");
+			return QueryWMI ("win32_processor", "Manufacturer='GenuineIntel'");
 		}
 
 		bool Supports_VTX_NX (out bool validCPU, out bool vtSupported, out bool nxSupported)
@@ -370,8 +371,8 @@ namespace Xamarin.Web.Installer.Installer {
 				query.Append (where);
 			}
 
-			ManagementObjectSearcher searcher = new ManagementObjectSearcher (query.ToString ());
-			return searcher.Get ();
+			using (var searcher = new ManagementObjectSearcher (query.ToString ()))
+				return searcher.Get ();
 		}
 
 		String RunInstallScript (string workDir, string scriptPath, out int exitCode, params string[] args)
@@ -382,7 +383,7 @@ namespace Xamarin.Web.Installer.Installer {
 			return CommonUtilities.RunCommand (
 				workDir, scriptPath, out exitCode, false, si => {
 					Log.Debug ("HAXM installer will be invoked with args: {0}", si.Arguments);
-				}
+				}, args
 			);
 		}
 	}

@@ -138,13 +138,16 @@ namespace Xamarin.Web.Installer.Installer
 					pstart.Verb = "runas";
 
 				Log.Info ("Starting {0} installation: {1} {2}", Name, pstart.FileName, pstart.Arguments);
-				Process p = Process.Start (pstart);
-				p.WaitForExit ();
+				int exitCode;
+				using (Process p = Process.Start (pstart)) {
+					p.WaitForExit ();
+					exitCode = p.ExitCode;
+				}
 					
 				// A non-zero exit throws InstallException, which the first catch rethrows after
 				// recording the failure, without dumping the installer log.
-				if (p.ExitCode != 0) {
-					Log.Error ("{0} installation exited with error code: {1}", Name, p.ExitCode);
+				if (exitCode != 0) {
+					Log.Error ("{0} installation exited with error code: {1}", Name, exitCode);
 					throw new InstallException (String.Format ("{0} installation failed. See the log file for more information.", Name));
 				}
 

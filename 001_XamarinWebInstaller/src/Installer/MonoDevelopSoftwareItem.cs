@@ -124,7 +124,8 @@ namespace Xamarin.Web.Installer.Installer {
 			installDir = null;
 			
 			// The Xamarin key is tried first, and the Novell key is read only when the Xamarin key
-			// yields no version. Whichever key supplied the version is also used for Path.
+			// yields no version. Whichever key supplied the version is also used for Path and
+			// ReleaseId.
 			version = Utilities.GetRegistryKeyValue (XamarinRegistryKey, "Version", true);
 			string key;
 			
@@ -138,6 +139,7 @@ namespace Xamarin.Web.Installer.Installer {
 				key = XamarinRegistryKey;
 			}
 
+			monoDevelopReleaseId = Utilities.GetRegistryKeyValue (key, "ReleaseId", true);
 			installDir = Utilities.GetRegistryKeyValue (key, "Path", true);
 			// A missing or nonexistent directory fails detection, though the version out value
 			// keeps what was read.

@@ -168,15 +168,17 @@ namespace Xamarin.Web.Installer.Installer
 
 					Log.Info ("Running {0} installer, log file: {1}", ComponentName, logFile);
 					UpdateStatus ("Running {0} installer", ComponentName);
-					var p = Process.Start (psi);
+					int exitCode;
+					using (var p = Process.Start (psi)) {
+						p.WaitForExit();
+						exitCode = p.ExitCode;
+					}
 
-					p.WaitForExit();
-
-					if (p.ExitCode != 0) {
-						Log.Error ("{0} installation exited with error code: {0}", p.ExitCode);
+					if (exitCode != 0) {
+						Log.Error ("{0} installation exited with error code: {1}", ComponentName, exitCode);
 
 						// 3010 means a restart is required
-						if (restartMode == RestartMode.Internal && p.ExitCode == 3010) {
+						if (restartMode == RestartMode.Internal && exitCode == 3010) {
 							var res = System.Windows.Forms.MessageBox.Show (
 								"Please save all your work before clicking OK. If you cancel now you need to restart as soon as possible before using Visual Studio",
 								"Xamarin Installer: restart required",

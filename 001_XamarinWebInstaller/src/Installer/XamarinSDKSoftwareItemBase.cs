@@ -202,7 +202,7 @@ namespace Xamarin.Web.Installer.Installer
                 else
                     manyIssues = true;
 
-                _ = InstallerResources.VS_NotInstalled_Text;
+                sb.AppendLine(InstallerResources.VS_NotInstalled_Text);
 
                 if (linkTitle == null)
                     linkTitle = InstallerResources.VS_NotInstalled_LinkTitle;
@@ -307,6 +307,7 @@ namespace Xamarin.Web.Installer.Installer
                             if (string.IsNullOrEmpty(msbuildDir) || !Directory.Exists(msbuildDir))
                             {
                                 Log.Info("{0} build files not found.", ExtensionName);
+                                SdkMissing = true;
                                 return false;
                             }
                         }
@@ -324,7 +325,10 @@ namespace Xamarin.Web.Installer.Installer
                             }
                         }
                         if (filesMissing)
+                        {
+                            SdkMissing = true;
                             return false;
+                        }
 
                         SdkMissing = false;
                     }

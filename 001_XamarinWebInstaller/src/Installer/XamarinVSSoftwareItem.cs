@@ -577,7 +577,7 @@ namespace Xamarin.Web.Installer.Installer
 				foreach (AdditionalUrl au in additionalUrls) {
 					string url = au != null ? au.Url.SafeTrim () : null;
 
-					Log.Debug ("Considering additional download {0}: {1}", au.Id, au.Url);
+					Log.Debug ("Considering additional download {0}: {1}", au?.Id, au?.Url);
 					if (String.IsNullOrEmpty (url)) {
 						Log.Debug ("No URL");
 						continue;

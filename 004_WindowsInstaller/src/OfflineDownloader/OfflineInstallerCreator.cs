@@ -498,7 +498,9 @@ namespace OfflineDownloader
 					fileName = DEFAULT_OUTPUT_FILE_NAME;
 				string outputFilePrefix = Path.GetFileNameWithoutExtension (fileName);
 
-				outputFile = Path.GetDirectoryName (outputFile);
+				// A relative output path is taken from the folder the builder started in, before
+				// the working directory moves below.
+				outputFile = Path.GetDirectoryName (Path.GetFullPath (outputFile));
 				// 7za is given "." as the source, so the archive holds the tree's contents
 				// relative to sourcePath.
 				Environment.CurrentDirectory = sourcePath;
@@ -720,9 +722,9 @@ namespace OfflineDownloader
 
 				long since = downloaded - lastDownloaded;
 				lastDownloaded = downloaded;
-				// since is the byte count since the last check; e.g. totalSize 100,000,000 and
-				// since 2,000,000 give 50, shown as seconds.
-				remaining = since > 0 ? totalSize / (ulong)since : 0;
+				// since is the byte count since the last check; e.g. 100,000,000 bytes still to come
+				// and since 2,000,000 give 50, shown as seconds.
+				remaining = since > 0 && totalSize > totalSoFar ? (totalSize - totalSoFar) / (ulong)since : 0;
 				// received resets only when a report is sent, so smaller gaps add up until they
 				// reach intervalSize.
 				if (nullStreams || received >= intervalSize) {

@@ -57,11 +57,10 @@ namespace WindowsInstaller
 			sdkIndex = new Dictionary<int, Android.AndroidSdkInstance> ();
 			int idx;
 			foreach (Android.AndroidSdkInstance sdk in sdks) {
-				if (sdk == null)
-					continue;
 				// Items are appended after Clear and the list is not sorted, so Add returns the
-				// next position and keys stay aligned with rows.
-				idx = SdkLocations.Items.Add (sdk.Path);
+				// next position and keys stay aligned with rows. A null entry is the default
+				// location.
+				idx = SdkLocations.Items.Add (sdk == null ? "Default location" : sdk.Path);
 				sdkIndex [idx] = sdk;
 			}
 
@@ -159,15 +158,20 @@ namespace WindowsInstaller
 
 		void PickLocation_Click (object sender, EventArgs e)
 		{
-			var fd = new FolderBrowserDialog ();
-			fd.ShowNewFolderButton = true;
-			fd.Description = "Please select Android SDK destination directory";
-			fd.RootFolder = Environment.SpecialFolder.MyComputer;
-			DialogResult result = fd.ShowDialog ();
-			if (result != DialogResult.OK)
+			if (interaction == null)
 				return;
 
-			string location = fd.SelectedPath;
+			string location;
+			using (var fd = new FolderBrowserDialog ()) {
+				fd.ShowNewFolderButton = true;
+				fd.Description = "Please select Android SDK destination directory";
+				fd.RootFolder = Environment.SpecialFolder.MyComputer;
+				DialogResult result = fd.ShowDialog ();
+				if (result != DialogResult.OK)
+					return;
+
+				location = fd.SelectedPath;
+			}
 			var sdkItem = interaction.Owner as Installer.AndroidSoftwareItem;
 			List<Android.AndroidSdkInstance> sdks = sdkItem.CheckSdkLocations (new List<string> { location }, false, null);
 			if (sdks == null || sdks.Count == 0) {

@@ -40,7 +40,7 @@ namespace Xamarin.Analytics
 
 		/// <summary>
 		/// True exactly when the mode is Maybe, since Maybe already makes Enabled false. While it
-		/// holds, the worker leaves the queue alone, so events wait for Enable.
+		/// holds, as in the No mode, the worker leaves the queue alone, so events wait for Enable.
 		/// </summary>
 		public static bool QueueMode {
 			get { return !Enabled && enabled == AnalyticsEnable.Maybe; }
@@ -105,7 +105,7 @@ namespace Xamarin.Analytics
 		static void WriterWorker ()
 		{
 			while (!quit) {
-				while (!QueueMode && !mixPanelEvents.IsEmpty) {
+				while (Enabled && !mixPanelEvents.IsEmpty) {
 					MixPanelEvent mevent;
 					if (mixPanelEvents.TryDequeue (out mevent) && mevent != null && !string.IsNullOrEmpty (mevent.Name)) {
 						try {

@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Newtonsoft.Json.Linq;
+using Xamarin.Web.Installer;
 using Xunit;
 
 /// <summary>
@@ -21,6 +24,9 @@ public sealed class InstallerRun : IDisposable
 	{
 		Environment.SetEnvironmentVariable ("INSTALLER_SERVER_URL", Server.BaseUrl);
 		Environment.SetEnvironmentVariable ("ANALYTICS_TRACK_URL", Server.BaseUrl + "track");
+		if (Directory.Exists (LocalServer.AvdDirectory))
+			foreach (string avd in Directory.GetDirectories (LocalServer.AvdDirectory, LocalServer.AvdName + "*"))
+				Directory.Delete (avd, true);
 
 		Server.Files ["/files/tool.msi"] = Encoding.ASCII.GetBytes ("not a real msi");
 		Server.Files ["/Windows/Universal/InstallationManifest.xml"] = Encoding.UTF8.GetBytes (
@@ -96,13 +102,63 @@ public class InstallerTests : IClassFixture <InstallerRun>
 	}
 
 	[Fact]
+	public void DetectionReportsNoSuccessfulInstallation ()
+	{
+		string successful = "\"IS\":\"" + Xamarin.Web.Installer.Reporting.InstallationStatus.Successful.AsString () + "\"";
+		Assert.DoesNotContain (run.Server.LogBodies, body => body.Contains (successful));
+	}
+
+	/// <summary>
+	/// The events the track server received, as JSON, after waiting up to five seconds for one
+	/// that matches.
+	/// </summary>
+	List <JObject> TrackedEvents (Func <JObject, bool> wanted)
+	{
+		Func <string, JObject> decode = body => JObject.Parse (Encoding.UTF8.GetString (Convert.FromBase64String (body.Substring (5, body.IndexOf ('&') - 5))));
+		for (int i = 0; i < 50 && !run.Server.TrackBodies.Select (decode).Any (wanted); i++)
+			Thread.Sleep (100);
+		return run.Server.TrackBodies.Select (decode).ToList ();
+	}
+
+	[Fact]
 	public void AnErrorSendsAnAnalyticsEventToTheTrackServer ()
 	{
-		Xamarin.Web.Installer.Log.Error ("disk full");
-		Func <string, string> decode = body => Encoding.UTF8.GetString (Convert.FromBase64String (body.Substring (5, body.IndexOf ('&') - 5)));
-		for (int i = 0; i < 50 && !run.Server.TrackBodies.Any (b => decode (b).Contains ("\"failureOther\":\"disk full\"")); i++)
-			Thread.Sleep (100);
-		Assert.Contains (run.Server.TrackBodies.Select (decode), json => json.Contains ("\"event\":\"installCrashed\"") && json.Contains ("\"failureOther\":\"disk full\""));
+		Log.Error ("disk full");
+		Assert.Contains (TrackedEvents (e => (string) e ["properties"] ["failureOther"] == "disk full"), e => (string) e ["event"] == "installCrashed" && (string) e ["properties"] ["failureOther"] == "disk full");
+	}
+
+	[Fact]
+	public void AnalyticsEventsHideTheMappedStringsAndKeepTheirValuesInJson ()
+	{
+		Log.AnonimizationMappings ["secret-user"] = "USER";
+		Log.Error ("no access for secret-user");
+		Assert.Contains (TrackedEvents (e => (string) e ["properties"] ["failureOther"] == "no access for USER"), e => (string) e ["properties"] ["failureOther"] == "no access for USER");
+
+		Analytics.Event ("values", new Dictionary <string, object> { { "flag", true }, { "none", null }, { "quoted", "say \"hi\" \\ bye" }, { "letter", 'x' } });
+		JObject values = TrackedEvents (e => (string) e ["event"] == "values").Single (e => (string) e ["event"] == "values");
+		Assert.True ((bool) values ["properties"] ["flag"]);
+		Assert.Equal (JTokenType.Null, values ["properties"] ["none"].Type);
+		Assert.Equal ("say \"hi\" \\ bye", (string) values ["properties"] ["quoted"]);
+		Assert.Equal ("x", (string) values ["properties"] ["letter"]);
+	}
+
+	[Fact]
+	public void EventsQueuedBeforeAnalyticsIsDisabledAreNotSent ()
+	{
+		Analytics.Event ("queued");
+		Analytics.SetMode (Xamarin.Analytics.AnalyticsEnable.No);
+		try {
+			Assert.DoesNotContain (TrackedEvents (e => (string) e ["event"] == "queued"), e => (string) e ["event"] == "queued");
+		} finally {
+			Analytics.SetMode (Xamarin.Analytics.AnalyticsEnable.Yes);
+		}
+	}
+
+	[Fact]
+	public void CreatesAnAvdWithoutSdCardForEachSystemImageKind ()
+	{
+		foreach (string kind in new [] { "google_apis", "default" })
+			Assert.Contains ("hw.sdCard=no", File.ReadAllText (Path.Combine (LocalServer.AvdDirectory, LocalServer.AvdName + "_" + kind + "_X86.avd", "config.ini")));
 	}
 
 	[Fact]

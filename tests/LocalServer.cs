@@ -19,6 +19,8 @@ sealed class LocalServer : IDisposable
 	public readonly ConcurrentDictionary <string, byte[]> Files = new ConcurrentDictionary <string, byte[]> ();
 	public readonly ConcurrentQueue <string> Requests = new ConcurrentQueue <string> ();
 	public readonly ConcurrentQueue <string> TrackBodies = new ConcurrentQueue <string> ();
+	public readonly ConcurrentQueue <string> LogBodies = new ConcurrentQueue <string> ();
+	public string LogReply = "{\"Status\":1}";
 	public string BaseUrl { get; }
 
 	public LocalServer ()
@@ -46,8 +48,10 @@ sealed class LocalServer : IDisposable
 			Requests.Enqueue (ctx.Request.HttpMethod + " " + path);
 			byte[] body;
 			if (ctx.Request.HttpMethod == "POST" && path.StartsWith ("/log/", StringComparison.Ordinal)) {
+				using (var reader = new StreamReader (ctx.Request.InputStream))
+					LogBodies.Enqueue (reader.ReadToEnd ());
 				ctx.Response.Headers [HttpResponseHeader.ETag] = "\"session-1\"";
-				body = Encoding.UTF8.GetBytes ("{\"Status\":1}");
+				body = Encoding.UTF8.GetBytes (LogReply);
 			} else if (ctx.Request.HttpMethod == "POST" && path == "/track") {
 				using (var reader = new StreamReader (ctx.Request.InputStream))
 					TrackBodies.Enqueue (reader.ReadToEnd ());
@@ -66,6 +70,13 @@ sealed class LocalServer : IDisposable
 	const string Sdk = "xmlns:sdk=\"http://schemas.android.com/sdk/android/repository/12\"";
 
 	/// <summary>
+	/// The AVD of the Android SDK item, created for each of its two system image kinds from the
+	/// platform's user data image.
+	/// </summary>
+	public const string AvdName = "InstallerTestPhone";
+	public static readonly string AvdDirectory = Path.Combine (Environment.GetFolderPath (Environment.SpecialFolder.UserProfile), ".android", "avd");
+
+	/// <summary>
 	/// Serves a Google repository with one platform, android-19, and an empty system image site,
 	/// and returns the manifest's Android SDK item installing into targetDir.
 	/// </summary>
@@ -77,12 +88,12 @@ sealed class LocalServer : IDisposable
 		Files ["/android/addons_list-2.xml"] = Encoding.UTF8.GetBytes (
 			"<sdk:sdk-addons-list " + Sdk + "><sdk:sys-img-site><sdk:url>images/sys-img.xml</sdk:url></sdk:sys-img-site></sdk:sdk-addons-list>");
 		Files ["/android/images/sys-img.xml"] = Encoding.UTF8.GetBytes ("<sdk:sdk-sys-img " + Sdk + "/>");
-		Files ["/android/android-19_r04.zip"] = Zip (("android-4.4/android.jar", new byte [0]));
+		Files ["/android/android-19_r04.zip"] = Zip (("android-4.4/android.jar", new byte [0]), ("android-4.4/images/userdata.img", new byte [0]));
 		Files ["/android/sdk.zip"] = Zip (("tools/source.properties", Encoding.ASCII.GetBytes ("Pkg.Revision=24.4.1\n")));
 		return "<Update><Name>Android SDK</Name><GenericName>ASDK</GenericName><Version>24.4.1</Version><Url>" + BaseUrl + "android/sdk.zip</Url>" +
 			(targetDir == null ? "" : "<TargetDir>" + targetDir + "</TargetDir>") +
-			"<RepositoryUrl>" + BaseUrl + "android/repository-12.xml</RepositoryUrl><Platforms>19</Platforms>" +
-			"<AVD><Name>Phone</Name><BasePlatform>19</BasePlatform><SystemImageKinds>google_apis</SystemImageKinds></AVD></Update>";
+			"<RepositoryUrl>" + BaseUrl + "android/repository-12.xml</RepositoryUrl><Platforms>19</Platforms><SystemImageTags>google_apis,default</SystemImageTags>" +
+			"<AVD><Name>" + AvdName + "</Name><BasePlatform>19</BasePlatform><SystemImageKinds>google_apis,default</SystemImageKinds></AVD></Update>";
 	}
 
 	public static byte[] Zip (params (string Name, byte[] Data)[] entries)

@@ -10,8 +10,9 @@ using Xunit;
 
 /// <summary>
 /// Runs WindowsInstaller.exe --offline-build in its own application domain, so it is the entry
-/// assembly, against a local server with an .msi item and an Android SDK item; the builder
-/// window's Start and Close buttons are pressed as a user would. The server is gone afterwards.
+/// assembly, against a local server with an .msi item and an Android SDK item, writing to an
+/// output path relative to the folder it starts in; the builder window's Start and Close buttons
+/// are pressed as a user would. The server is gone afterwards.
 /// </summary>
 public sealed class OfflineBuild
 {
@@ -37,7 +38,13 @@ public sealed class OfflineBuild
 			string bin = AppDomain.CurrentDomain.BaseDirectory;
 			AppDomain domain = AppDomain.CreateDomain ("offline-build", null, new AppDomainSetup { ApplicationBase = bin });
 			domain.DoCallBack (PressStartThenClose);
-			domain.ExecuteAssembly (Path.Combine (bin, "WindowsInstaller.exe"), new [] { "--offline-build", "--output=" + output, "--manifest=" + b + "offline/InstallationManifest.xml" });
+			string cwd = Environment.CurrentDirectory;
+			Environment.CurrentDirectory = Dir;
+			try {
+				domain.ExecuteAssembly (Path.Combine (bin, "WindowsInstaller.exe"), new [] { "--offline-build", "--output=" + Path.GetFileName (output), "--manifest=" + b + "offline/InstallationManifest.xml" });
+			} finally {
+				Environment.CurrentDirectory = cwd;
+			}
 			Requests = server.Requests.ToArray ();
 		}
 

@@ -370,8 +370,8 @@ namespace Xamarin.Web.Installer
         }
 
         /// <summary>
-        /// The text with every non-empty key in AnonimizationMappings replaced, as WriteToLoggers
-        /// does it, for what leaves the log through analytics.
+        /// The text with every non-empty key in AnonimizationMappings replaced, for the loggers and
+        /// for what leaves the log through analytics.
         /// </summary>
         static string Anonymize (string text)
         {
@@ -388,18 +388,8 @@ namespace Xamarin.Web.Installer
         {
             if (data == null)
                 data = string.Empty;
-            else if (!isFilePath) {
-                foreach (var m in AnonimizationMappings) {
-                    string original = m.Key;
-                    string repl = m.Value;
-
-                    if (String.IsNullOrEmpty (original))
-                        continue;
-
-                    if (data.Contains (original))
-                        data = data.Replace (original, repl);
-                }
-            }
+            else if (!isFilePath)
+                data = Anonymize (data);
 
             if (context == null)
                 context = new InternalErrorContext { Data = data };

@@ -53,8 +53,8 @@ namespace Xamarin.Web.Installer
 			commonProperties["osArch"] = Utilities.OSInformation.Is64Bit ? "64" : "32";
 			commonProperties["osVersion"] = Utilities.OSInformation.FullVersionString;
 
-			var cowsheep = "???";
-			commonProperties["productName"] = cowsheep;
+			var productName = "???";
+			commonProperties["productName"] = productName;
 
 			// These are strings rather than bools, so ToPropertyValue writes them quoted.
 			commonProperties["debugBuild"] = Utilities.IsDebugBuild ? "1" : "0";

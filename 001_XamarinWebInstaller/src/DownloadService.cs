@@ -95,7 +95,7 @@ namespace Xamarin.Web.Installer {
 		/// Puts nulls first, then orders by Priority from lowest to highest, so items with
 		/// priorities 5, 1 and 3 download in the order 1, 3, 5.
 		/// </summary>
-		private int CompareWorkItemsDescending (DownloadServiceWorkItem a, DownloadServiceWorkItem b)
+		private int CompareWorkItemsByPriority (DownloadServiceWorkItem a, DownloadServiceWorkItem b)
 		{
 			if (a == null) {
 				if (b == null)
@@ -168,7 +168,7 @@ namespace Xamarin.Web.Installer {
 				}
 
 				if (localItems.Count > 0) {
-					localItems.Sort (CompareWorkItemsDescending);
+					localItems.Sort (CompareWorkItemsByPriority);
 
 					bool firstDownload = true;
 

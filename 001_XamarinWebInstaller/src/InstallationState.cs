@@ -527,7 +527,7 @@ namespace Xamarin.Web.Installer
                 }
 
                 if (!fallbackSuccess) {
-                    // We didn't fallback, so the manifest is the signalman. If we don't have it, it's game over
+                    // We didn't fall back, so there is no manifest, and without it the installation cannot go on
                     throw new InstallException (Xamarin_Web_Installer_Installer_InstallationState.NoManifestFile);
                 }
             }

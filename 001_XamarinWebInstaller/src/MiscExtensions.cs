@@ -140,7 +140,7 @@ namespace Xamarin.Web.Installer
 		/// </summary>
 		public static string RenderForUser (this Version v)
 		{
-			if (v == (Version) null)
+			if (v == null)
 				return "0.0.0";
 
 			return String.Format (

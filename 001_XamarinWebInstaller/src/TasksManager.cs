@@ -103,8 +103,8 @@ namespace Xamarin.Web.Installer
 						OnInitialTaskProgress ("Retrieving installation manifest");
 						// The online manifest is applied through SetInstallationPath, then sizes
 						// are fetched and DetectComponents evaluates the resulting item set.
-						var iss = Utilities.GetInstallerManifest ();
-						iis.SetInstallationPath (iss, false);
+						var manifest = Utilities.GetInstallerManifest ();
+						iis.SetInstallationPath (manifest, false);
 						iis.InstallationSizes = Utilities.GetInstallationSizes ();
 
 						DetectComponents ();
@@ -156,10 +156,10 @@ namespace Xamarin.Web.Installer
 			var iis = InstallationState.Instance;
 
 			monitor.Phase ("downloading manifest");
-			var iss = Utilities.GetInstallerManifest ();
+			var manifest = Utilities.GetInstallerManifest ();
 
 			monitor.Phase ("setting up instance to use the manifest");
-			iis.SetInstallationPath (iss, false);
+			iis.SetInstallationPath (manifest, false);
 			foreach (var kvp in iis.SoftwareItems) {
 				ISoftwareItem item = kvp.Value;
 
@@ -483,12 +483,12 @@ namespace Xamarin.Web.Installer
 			Version installed, required;
 
 			if (!Version.TryParse (installedVersionShort, out installed))
-				installed = new Version (0, 0, 0, 0);
+				installed = nullVersion;
 			else
 				installed = installed.CloneFillWithZeros ();
 
 			if (!Version.TryParse (requiredVersionShort, out required))
-				required = new Version (0, 0, 0, 0);
+				required = nullVersion;
 			else
 				required = required.CloneFillWithZeros ();
 

@@ -74,7 +74,7 @@ namespace Xamarin.Web.Installer
 		public static string LocalBasePath => Config.LocalBasePath;
 		public static string FirstRunContentLocation => Config.FirstRunContentLocation;
 		public static string ManifestDownloadRelativeURL => Config.ManifestDownloadRelativeURL;
-		public static string BaseTempDirectory => Path.Combine (Config.TemporaryDirectory, Config.BaseTempSubirectory);
+		public static string BaseTempDirectory => Path.Combine (Config.TemporaryDirectory, Config.BaseTempSubdirectory);
 		public static string DownloadsDirectory => Path.Combine (BaseTempDirectory, "downloads");
 		public static string LogFilePath => Path.Combine (Config.LogFilesPath, "installer.log");
 		public static string UserName => Environment.UserName;

@@ -17,7 +17,6 @@ namespace Xamarin.Web.Installer
 		static WindowsImageResourceProvider ()
 		{
 			resourceAssembly = typeof (IImageResourceProvider).Assembly;
-			resourceAssembly = typeof (IImageResourceProvider).Assembly;
 			resourceManager = new ResourceManager ("Xamarin.Web.Installer.Properties.Resources", resourceAssembly);
 		}
 
@@ -27,14 +26,14 @@ namespace Xamarin.Web.Installer
 			// null itself.
 			if (String.IsNullOrEmpty (name))
 				return new WindowsNativeImageResource (null);
-			return new WindowsNativeImageResource (TryToLoadFromResoures (name));
+			return new WindowsNativeImageResource (TryToLoadFromResources (name));
 		}
 
 		/// <summary>
 		/// Returns null when the resource is missing, is not a Bitmap, or the lookup throws. An
 		/// exception is logged, not rethrown.
 		/// </summary>
-		Bitmap TryToLoadFromResoures (string name)
+		Bitmap TryToLoadFromResources (string name)
 		{
 			try {
 				return resourceManager.GetObject (name, null) as Bitmap;

@@ -192,7 +192,7 @@ namespace Xamarin.Web.Installer
 		/// <summary>
 		/// The temp subfolder name is the product name itself.
 		/// </summary>
-		public override string BaseTempSubirectory {
+		public override string BaseTempSubdirectory {
 			get {
 				return stringsProvider.ProductName;
 			}

@@ -261,7 +261,7 @@ namespace Xamarin.Web.Installer.Installer
 				int nread = 0;
 
 				while (true) {
-					nread = (int)responseStream.Read (buffer, 0, bufferSize);
+					nread = responseStream.Read (buffer, 0, bufferSize);
 					if (nread <= 0)
 						break;
 					outputStream.Write (buffer, 0, nread);
@@ -466,19 +466,19 @@ namespace Xamarin.Web.Installer.Installer
 		{
 			base.Init (info);
 
-			var backingObject = Info.DefaultABI as string;
+			var value = Info.DefaultABI as string;
 
-			if (string.IsNullOrEmpty (backingObject)) {
+			if (string.IsNullOrEmpty (value)) {
 				defaultABI = AndroidSystemImageAbi.X86;
-			} else if (!Enum.TryParse (backingObject, true, out defaultABI)) {
-				throw new InvalidOperationException (string.Format ("Unknown default AVD ABI value '{0}'", backingObject));
+			} else if (!Enum.TryParse (value, true, out defaultABI)) {
+				throw new InvalidOperationException (string.Format ("Unknown default AVD ABI value '{0}'", value));
 			}
 
 			// Special-folder placeholders in TargetDir are expanded; an empty result keeps the
 			// default private path.
-			backingObject = AndroidUtilities.ParseDirectoryWithSpecialFolderPlaceholders (Info.TargetDir as string).SafeTrim ();
-			if (!string.IsNullOrEmpty (backingObject))
-				privateSdkTargetPath = backingObject;
+			value = AndroidUtilities.ParseDirectoryWithSpecialFolderPlaceholders (Info.TargetDir as string).SafeTrim ();
+			if (!string.IsNullOrEmpty (value))
+				privateSdkTargetPath = value;
 
 			InitForPlatform (info);
 			UpdateManualInstallationEnvironment ();
@@ -796,7 +796,7 @@ namespace Xamarin.Web.Installer.Installer
 			Log.Info ("Asking user to select the Android SDK to update");
 			var state = new AndroidSelectSdkInteraction (this, installer, installationSet) {
 				Proceed = false,
-				InteractionId = (int)Constants.Interactions.AndroidSelectSdk,
+				InteractionId = Constants.Interactions.AndroidSelectSdk,
 				AvailableSdks = installer.DiscoveredSdkInstances,
 				MainSDKVersion = Info.Version as string
 			};

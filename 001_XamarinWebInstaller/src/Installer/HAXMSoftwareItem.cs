@@ -133,13 +133,13 @@ namespace Xamarin.Web.Installer.Installer {
 				}
 			}
 
-			String harm_log_path = Path.Combine (Path.GetDirectoryName (Utilities.LogFilePath), Path.GetFileNameWithoutExtension (Utilities.LogFilePath) + "-haxm.txt");
+			String haxm_log_path = Path.Combine (Path.GetDirectoryName (Utilities.LogFilePath), Path.GetFileNameWithoutExtension (Utilities.LogFilePath) + "-haxm.txt");
 			Log.Info ("Invoking HAXM silent installation script");
 			if (custom_ram_size)
 				Log.Info ("Configuring HAXM to use {0}MB of RAM when running (HAXM default is {1}MB)", ram_size_in_mbytes, 2048);
 			else
 				Log.Info ("Using default HAXM RAM size ({0}MB)", 2048);
-			Log.Info ("HAXM installation log file (created by HAXM installer, it may NOT exist): {0}", harm_log_path);
+			Log.Info ("HAXM installation log file (created by HAXM installer, it may NOT exist): {0}", haxm_log_path);
 
 			List<String> args = new List<string> ();
 
@@ -149,7 +149,7 @@ namespace Xamarin.Web.Installer.Installer {
 			}
 
 			args.Add ("-log");
-			args.Add (harm_log_path);
+			args.Add (haxm_log_path);
 
 			stdout = RunInstallScript (filesdir, setupPath, out exitCode, args.ToArray ());
 			if (!String.IsNullOrEmpty (stdout)) {
@@ -158,9 +158,9 @@ namespace Xamarin.Web.Installer.Installer {
 			}
 			if (exitCode != 0) {
 				Log.Error ("HAXM silent installer failed with exit code {0}", exitCode);
-				if (File.Exists (harm_log_path)) {
+				if (File.Exists (haxm_log_path)) {
 					Log.Error ("HAXM installation log follows");
-					Log.FileContents (LogErrorLevel.Error, harm_log_path);
+					Log.FileContents (LogErrorLevel.Error, haxm_log_path);
 				}
 				throw new InvalidOperationException ("HAXM system check failed");
 			}

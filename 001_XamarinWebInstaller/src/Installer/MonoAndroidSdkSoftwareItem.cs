@@ -118,13 +118,13 @@ namespace Xamarin.Web.Installer.Installer {
 		protected override string GetVSFeatureName (int vsEditionTag)
 		{
 			switch (vsEditionTag) {
-				case 2010:
+				case VisualStudioDetector.VS_2010_TAG:
 					return "XamarinAndroid_VS2010_AddIn";
 
-				case 2012:
+				case VisualStudioDetector.VS_2012_TAG:
 					return "XamarinAndroid_VS2012_AddIn";
 					
-				case 2013:
+				case VisualStudioDetector.VS_2013_TAG:
 					return "XamarinAndroid_VS2013_AddIn";
 					
 				default:

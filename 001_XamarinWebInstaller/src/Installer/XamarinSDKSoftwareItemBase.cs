@@ -288,9 +288,9 @@ namespace Xamarin.Web.Installer.Installer
                         else
                         {
                             if (VisualStudioDetector.VS2012.IsPresent)
-                                FlagAddInMissing(2012);
+                                FlagAddInMissing(VisualStudioDetector.VS_2012_TAG);
                             if (VisualStudioDetector.VS2013.IsPresent)
-                                FlagAddInMissing(2013);
+                                FlagAddInMissing(VisualStudioDetector.VS_2013_TAG);
                         }
                     }
 
@@ -366,9 +366,9 @@ namespace Xamarin.Web.Installer.Installer
             // number are flagged so that a full install is requested.
             NeedsInstall = true;
             SdkMissing = true;
-            FlagAddInMissing(2010);
-            FlagAddInMissing(2012);
-            FlagAddInMissing(2013);
+            FlagAddInMissing(VisualStudioDetector.VS_2010_TAG);
+            FlagAddInMissing(VisualStudioDetector.VS_2012_TAG);
+            FlagAddInMissing(VisualStudioDetector.VS_2013_TAG);
             return false;
         }
 

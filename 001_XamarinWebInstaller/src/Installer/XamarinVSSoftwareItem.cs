@@ -1015,7 +1015,7 @@ namespace Xamarin.Web.Installer.Installer
 		bool GetExtensionVersionFromVS (string extensionName, string[] extensionFiles, VisualStudioEdition vsEdition, out Version version)
 		{
 			version = null;
-			if (!vsEdition.IsPresent || vsEdition.Tag == 2015)
+			if (!vsEdition.IsPresent || vsEdition.Tag == VisualStudioDetector.VS_2015_TAG)
 				return false;
 
 			string edExtDir = GetFullExtensionPath (extensionName, vsEdition);
@@ -1187,15 +1187,15 @@ namespace Xamarin.Web.Installer.Installer
 
 				// A present edition with any other tag throws, which aborts detection.
 				switch (v.Tag) {
-					case 2012:
+					case VisualStudioDetector.VS_2012_TAG:
 						AddMissingFeature (InstallerFeature.VSExtension_2012);
 						break;
 
-					case 2013:
+					case VisualStudioDetector.VS_2013_TAG:
 						AddMissingFeature (InstallerFeature.VSExtension_2013);
 						break;
 
-					case 2015:
+					case VisualStudioDetector.VS_2015_TAG:
 						AddMissingFeature (InstallerFeature.VSExtension_2015);
 						break;
 

@@ -223,7 +223,7 @@ namespace OfflineDownloader
 			// The first continuation runs DetectionComplete only when waiting did not fault; the
 			// second reports an exception thrown by DetectionComplete or by that first
 			// continuation itself.
-			Task t2 = Task.Factory.StartNew (() => {
+			Task.Factory.StartNew (() => {
 				Step ("Waiting for detection...");
 				WaitForDetection (iis, tm);
 			}, iis.CancellationToken, TaskCreationOptions.PreferFairness, TaskScheduler.Current).
@@ -238,9 +238,9 @@ namespace OfflineDownloader
 						LogTaskFailure (t, "Detection failed", "See log file for details.");
 				}, iis.CancellationToken, TaskContinuationOptions.PreferFairness, TaskScheduler.Current);
 
-			          // Blocks until the form closes or ExitApplication is called; ShutDown then
-			          // stops the task manager, the log writers and analytics.
-			          Application.Run (form);
+			// Blocks until the form closes or ExitApplication is called; ShutDown then
+			// stops the task manager, the log writers and analytics.
+			Application.Run (form);
 			ShutDown ();
 			return 0;
 		}
@@ -252,7 +252,7 @@ namespace OfflineDownloader
 		void LogTaskFailure (Task t, string title, string message, params object[] args)
 		{
 			if (t.Exception != null)
-				Xamarin.Web.Installer.Log.Exception (message, (Exception)t.Exception, args);
+				Xamarin.Web.Installer.Log.Exception (message, t.Exception, args);
 			else
 				Xamarin.Web.Installer.Log.Error (message, args);
 

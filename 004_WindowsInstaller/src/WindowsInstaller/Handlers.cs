@@ -21,17 +21,17 @@ namespace WindowsInstaller
 			if (state == null)
 				return null;
 
-			// Id 2 maps to the prompt for closing the running IDE and 1 to the SDK page; a null
-			// state or any other id returns null, so no page is shown.
+			// MfAKillVS maps to the prompt for closing the running IDE and AndroidSelectSdk to the SDK
+			// page; a null state or any other id returns null, so no page is shown.
 			switch (state.InteractionId) {
-			case 2:
+			case Constants.Interactions.MfAKillVS:
 				return new Installer.InteractionUI {
 					Control = new KillVSInteraction (),
 					Title = "Visual Studio instance detected",
 					Subtitle = "Please follow the steps below"
 				};
 
-			case 1:
+			case Constants.Interactions.AndroidSelectSdk:
 				return new Installer.InteractionUI {
 					Control = new AndroidSdkSelectionInteraction (state),
 					Title = "Android SDK installation",

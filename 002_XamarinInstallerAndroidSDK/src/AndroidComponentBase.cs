@@ -23,7 +23,7 @@ namespace Xamarin.Installer.AndroidSDK
 	{
 		const string  ANY                              = "any";
 		/// <summary>
-		/// PerformDetection forces an update when the percentage reported by CheckWheterFilesExist
+		/// PerformDetection forces an update when the percentage reported by CheckWhetherFilesExist
 		/// is below this value.
 		/// </summary>
 		const double ALLOWED_MISSING_FILES_PERCENTAGE = 90.0;
@@ -215,7 +215,7 @@ namespace Xamarin.Installer.AndroidSDK
 				return NeedsUpdate;
 
 			double percentage;
-			bool exists = AndroidUtilities.CheckWheterFilesExist (androidSdkRoot, "Component: " + Name, ExistenceCheckPaths, out percentage);
+			bool exists = AndroidUtilities.CheckWhetherFilesExist (androidSdkRoot, "Component: " + Name, ExistenceCheckPaths, out percentage);
 			// Example: a reported percentage of 50 is below 90, so NeedsUpdate is set even when
 			// Detect judged the installed revision current.
 			if (!exists || percentage < ALLOWED_MISSING_FILES_PERCENTAGE) {

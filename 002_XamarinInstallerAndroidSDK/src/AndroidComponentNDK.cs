@@ -139,8 +139,8 @@ namespace Xamarin.Installer.AndroidSDK
             if (attributes == 0) {
                 unixAttrs = (FilePermissions)0x1A4;
             } else {
-                if (((int)unixAttrs & 0x100) == 0)
-                    unixAttrs |= (FilePermissions)0x100; // owner read is a must
+                if ((unixAttrs & FilePermissions.S_IRUSR) == 0)
+                    unixAttrs |= FilePermissions.S_IRUSR; // owner read is a must
             }
 
             if (Syscall.chmod (filePath, unixAttrs) == -1)

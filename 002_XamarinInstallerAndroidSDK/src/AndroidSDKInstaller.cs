@@ -1352,7 +1352,7 @@ namespace Xamarin.Installer.AndroidSDK
 			double percent;
 			// The result depends on both the flag and the percentage; for example, a 2-of-3 result
 			// such as 66.7 percent marks the SDK for a main update.
-			bool allFilesExist = AndroidUtilities.CheckWheterFilesExist (sdkInstance.Path, "Android SDK Core", filesToCheck, out percent);
+			bool allFilesExist = AndroidUtilities.CheckWhetherFilesExist (sdkInstance.Path, "Android SDK Core", filesToCheck, out percent);
 			if (!allFilesExist || percent < 100.0) {
 				if (allFilesExist)
 					Logger.Info ("'Android SDK Core' has less than 100% of its files on disk. Update is necessary.");

@@ -129,7 +129,7 @@ namespace Xamarin.Installer.AndroidSDK
 		/// Each path, relative to root, may be a file or a folder; percentage is the share found.
 		/// An empty list counts as complete.
 		/// </summary>
-		public static bool CheckWheterFilesExist (string root, string description, IEnumerable <string> paths, out double percentage)
+		public static bool CheckWhetherFilesExist (string root, string description, IEnumerable <string> paths, out double percentage)
 		{
 			var list = paths?.ToList () ?? new List <string> ();
 			if (list.Count == 0) {

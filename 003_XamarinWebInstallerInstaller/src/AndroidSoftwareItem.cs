@@ -934,26 +934,26 @@ namespace Xamarin.Web.Installer.Installer
 		/// </summary>
 		public override void UserInteractionComplete (IUserInteractionState theState)
 		{
-			var me = theState as AndroidSelectSdkInteraction;
-			if (me == null)
+			var interaction = theState as AndroidSelectSdkInteraction;
+			if (interaction == null)
 				return;
 
-			if (!me.Proceed) {
+			if (!interaction.Proceed) {
 				Log.Warning ("User chose no SDK to use in installation.");
-				me.AbortInstallation = true;
+				interaction.AbortInstallation = true;
 				return;
 			}
 
 			selectedSdk = null;
-			if (me.AvailableSdks != null && me.AvailableSdks.Count > 0) {
-				selectedSdk = me.AvailableSdks.FirstOrDefault (instance => instance != null && instance.Selected);
+			if (interaction.AvailableSdks != null && interaction.AvailableSdks.Count > 0) {
+				selectedSdk = interaction.AvailableSdks.FirstOrDefault (instance => instance != null && instance.Selected);
 				
-				if (selectedSdk == null && me.UseDefaultSdkLocation)
-					selectedSdk = me.AvailableSdks.FirstOrDefault (instance => instance != null && instance.IsOfficial);
+				if (selectedSdk == null && interaction.UseDefaultSdkLocation)
+					selectedSdk = interaction.AvailableSdks.FirstOrDefault (instance => instance != null && instance.IsOfficial);
 			}
 
 			if (selectedSdk == null) {
-				me.AbortInstallation = true;
+				interaction.AbortInstallation = true;
 				throw new InstallException ("No Android SDK location selected for installation.");
 			}
 
@@ -976,7 +976,7 @@ namespace Xamarin.Web.Installer.Installer
 				DetectionResult = SoftwareItemDetectionResult.Present;
 				NeedsInstall = true;
 			}
-			me.AbortInstallation = false;
+			interaction.AbortInstallation = false;
 		}
 
 		/// <summary>
